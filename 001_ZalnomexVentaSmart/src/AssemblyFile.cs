@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Threading;
+
+namespace Zalnomex.VentaSmart
+{
+    internal static class AssemblyFile
+    {
+        public static string GetAssemblyName()
+        {
+            return Path.GetFileName(Assembly.GetExecutingAssembly().Location);
+        }
+
+        public static string? GetExecutionFileName()
+        {
+            var rutaEjecutable = Process.GetCurrentProcess().MainModule?.FileName;
+            return rutaEjecutable;
+        }
+
+        public static string GetProductVersion()
+        {
+            return FileVersionInfo.GetVersionInfo(GetExecutionFileName()).ProductVersion;
+        }
+
+
+        /// <summary>
+        /// The mutex is not stored, so it can be collected and released early; the result only
+        /// covers the moment of the call.
+        /// </summary>
+        public static bool ExecutionFileAleradyRunning()
+        {
+
+            var exeName = Path.GetFileName(GetExecutionFileName());
+            new Mutex(true, $"Global\\ZALNOMEX_SOFTWARE_{exeName}", out bool createdNew);
+            return !createdNew;
+        }
+        /// <summary>
+        /// Same check as above, but keyed on the assembly file name rather than the process file
+        /// name.
+        /// </summary>
+        public static bool ApplicationAlreadyRunning()
+        {
+            var exeName = GetAssemblyName();
+            new Mutex(true, $"Global\\ZALNOMEX_SOFTWARE_{exeName}", out bool createdNew);
+            return !createdNew;
+        }
+
+        /// <summary>
+        /// Counts processes with this executable's name, including the current one, so more than
+        /// one means another copy is running.
+        /// </summary>
+        public static bool ProcessNameAleradyRunning()
+        {
+            var processName = GetExecutionFileName();
+            var appProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processName));
+            return appProcesses.Length > 1;
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+
+namespace Zalnomex.VentaSmart.Updater;
+
+internal static class AssemblyFile
+{
+    public static string GetAssemblyName()
+    {
+        return Path.GetFileName(Assembly.GetExecutingAssembly().Location);
+    }
+
+    public static string? GetExecutionFileName()
+    {
+        return Process.GetCurrentProcess().MainModule?.FileName;
+    }
+
+    public static string? GetProductVersion()
+    {
+        string? mainModuleFilePath = GetExecutionFileName();
+        if (string.IsNullOrEmpty(mainModuleFilePath)) return null;
+        return FileVersionInfo.GetVersionInfo(mainModuleFilePath).ProductVersion;
+    }
+
+    public static bool ProcessNameAleradyRunning()
+    {
+        Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(GetExecutionFileName()));
+        return processes.Length > 1;
+    }
+}
