@@ -14,7 +14,7 @@ namespace Zalnomex.VentaSmart
 
         public static string? GetExecutionFileName()
         {
-            var rutaEjecutable = Process.GetCurrentProcess().MainModule?.FileName;
+            var rutaEjecutable = Assembly.GetEntryAssembly()?.Location;
             return rutaEjecutable;
         }
 

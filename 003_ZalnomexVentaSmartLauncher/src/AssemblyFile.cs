@@ -16,7 +16,7 @@ namespace Zalnomex.VentaSmart.Launcher
 
         public static string GetExecutionFileName()
         {
-            return Process.GetCurrentProcess().MainModule?.FileName;
+            return Assembly.GetEntryAssembly()?.Location;
         }
 
         public static string GetProductVersion()

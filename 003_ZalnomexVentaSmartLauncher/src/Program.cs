@@ -111,9 +111,9 @@ namespace Zalnomex.VentaSmart.Launcher
 
         private static string GetApplicationCurrentDirectory()
         {
-            var mainModule = Process.GetCurrentProcess().MainModule;
+            var mainModule = System.Reflection.Assembly.GetEntryAssembly();
             return mainModule != null ?
-                Path.GetDirectoryName(mainModule.FileName) :
+                Path.GetDirectoryName(mainModule.Location) :
                 Directory.GetCurrentDirectory();
         }
 

@@ -13,7 +13,7 @@ internal static class AssemblyFile
 
     public static string? GetExecutionFileName()
     {
-        return Process.GetCurrentProcess().MainModule?.FileName;
+        return Assembly.GetEntryAssembly()?.Location;
     }
 
     public static string? GetProductVersion()

@@ -18,7 +18,7 @@ static class AssemblyFile
 
     public static string? GetExecutionFileName()
     {
-        return Process.GetCurrentProcess().MainModule?.FileName;
+        return System.Reflection.Assembly.GetEntryAssembly()?.Location;
     }
 
     public static string? GetProductVersion()

@@ -75,13 +75,13 @@ public static class LectorBarras
 
     private static string GetApplicationCurrentDirectory()
     {
-        // MainModule can be null; the current directory is used then.
-        var path = Process.GetCurrentProcess().MainModule;
+        // The entry assembly can be null; the current directory is used then.
+        var path = System.Reflection.Assembly.GetEntryAssembly();
         if (path is null)
         {
             return Directory.GetCurrentDirectory();
         }
-        return Path.GetDirectoryName(path.FileName);
+        return Path.GetDirectoryName(path.Location);
     }
     #endregion
 }

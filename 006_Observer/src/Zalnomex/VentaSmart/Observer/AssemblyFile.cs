@@ -15,8 +15,8 @@ internal static class AssemblyFile
 
     public static string GetExecutionFileName()
     {
-        // MainModule may be null, in which case null is returned.
-        return Process.GetCurrentProcess().MainModule?.FileName;
+        // The entry assembly may be null, in which case null is returned.
+        return System.Reflection.Assembly.GetEntryAssembly()?.Location;
     }
 
     public static string GetProductVersion()

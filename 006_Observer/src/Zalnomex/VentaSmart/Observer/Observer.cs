@@ -76,7 +76,7 @@ internal class Observer
         System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
 
         // Get the main module (executable) of the current application
-        var exeMainModule = currentProcess.MainModule;
+        var exeMainModule = System.Reflection.Assembly.GetEntryAssembly();
 
         // Check if the main module is not null
         if (exeMainModule == null)
@@ -84,7 +84,7 @@ internal class Observer
             return System.IO.Directory.GetCurrentDirectory();
         }
 
-        return System.IO.Path.GetDirectoryName(exeMainModule.FileName);
+        return System.IO.Path.GetDirectoryName(exeMainModule.Location);
     }
 
     private static void ApplicationProcessStart(string filePath, bool createNoWindow = false, bool useShellExecute = false)
