@@ -3,6 +3,16 @@ namespace System
 {
     internal static class NetShims
     {
+        public static void Deconstruct<TKey, TValue>(this Collections.Generic.KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
+        }
+
+        public static string[] Split(this string text, char separator, int count) => text.Split(new[] { separator }, count);
+
+        public static bool Contains(this string text, string value, StringComparison comparisonType) => text.IndexOf(value, comparisonType) >= 0;
+
         public static string Replace(this string text, string oldValue, string? newValue, StringComparison comparisonType)
         {
             var result = new Text.StringBuilder();
@@ -14,5 +24,11 @@ namespace System
             }
             return result.Append(text, start, text.Length - start).ToString();
         }
+
+        public static Net.Http.HttpResponseMessage Send(this Net.Http.HttpClient client, Net.Http.HttpRequestMessage request) =>
+            Threading.Tasks.Task.Run(() => client.SendAsync(request)).GetAwaiter().GetResult();
+
+        public static IO.Stream ReadAsStream(this Net.Http.HttpContent content) =>
+            Threading.Tasks.Task.Run(() => content.ReadAsStreamAsync()).GetAwaiter().GetResult();
     }
 }

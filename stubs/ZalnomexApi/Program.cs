@@ -1,8 +1,11 @@
 // Stand-in for the central Zalnomex API that every program calls, for running the programs here.
 // Start: dotnet run --project stubs/ZalnomexApi -- --urls http://127.0.0.1:5080
-// Its working folder holds updates/ (the installers the Updater is offered) and received/, where
-// what the programs post is kept for a run to read.
+// Its answers come from data.json beside it (or the file given with --data); its working folder
+// holds updates/ (the installers the Updater is offered) and received/, where what the programs
+// post is kept for a run to read.
 using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
 
 var app = WebApplication.CreateBuilder(args).Build();
 var root = Directory.GetCurrentDirectory();
@@ -11,8 +14,34 @@ var received = Path.Combine(root, "received");
 Directory.CreateDirectory(updates);
 Directory.CreateDirectory(received);
 
+var data = JsonNode.Parse(File.ReadAllText(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data.json")))!;
+var authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(data["token"]!.GetValue<string>() + ":"));
+
+// Every /api call needs the Basic token of data.json.
+app.Use(async (context, next) =>
+{
+    if (context.Request.Path.StartsWithSegments("/api") && context.Request.Headers.Authorization.ToString() != authorization)
+    {
+        context.Response.StatusCode = 401;
+        return;
+    }
+    await next();
+});
+
+JsonNode? Find(string list, string key, string value) =>
+    data[list]?.AsArray().FirstOrDefault(item => item?[key]?.GetValue<string>() == value);
+
+IResult Wrapped(JsonNode? item) => item == null
+    ? Results.Json(new JsonObject { ["data"] = null }, statusCode: 404)
+    : Results.Json(new JsonObject { ["data"] = item.DeepClone() });
+
 void Keep(string file, string line) =>
     File.AppendAllText(Path.Combine(received, file), line + Environment.NewLine);
+
+app.MapGet("/api/management/applications/client/access-right/{appName}/details", (string appName) =>
+    data["applications"]?[appName] is JsonNode application ? Results.Json(application) : Results.NotFound());
+app.MapGet("/api/barcodes/clientes/tarjeta/{tarjeta}", (string tarjeta) => Wrapped(Find("clientes", "tarjeta", tarjeta)));
+app.MapGet("/api/barcodes/trabajadores/tarjeta/{tarjeta}", (string tarjeta) => Wrapped(Find("trabajadores", "tarjeta", tarjeta)));
 
 // The update folder: a listing that links every file in updates/, the files, and the remote log.
 app.MapGet("/updates/", () => Results.Content(
