@@ -9,6 +9,14 @@ namespace System
             value = pair.Value;
         }
 
+        public static TValue GetValueOrDefault<TKey, TValue>(this Collections.Generic.IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+            dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
+        extension(string)
+        {
+            public static string Join<T>(char separator, Collections.Generic.IEnumerable<T> values) => string.Join(separator.ToString(), values);
+        }
+
         public static string[] Split(this string text, char separator, int count) => text.Split(new[] { separator }, count);
 
         public static bool Contains(this string text, string value, StringComparison comparisonType) => text.IndexOf(value, comparisonType) >= 0;

@@ -3,6 +3,8 @@ using Newtonsoft.Json;
 using NLog;
 using System.Diagnostics;
 
+namespace Zalnomex.VentaSmart.Statistics;
+
 class Analyzer
 {
     private static readonly Logger _logger = LogManager.GetCurrentClassLogger();

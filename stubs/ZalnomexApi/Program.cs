@@ -42,6 +42,12 @@ app.MapGet("/api/management/applications/client/access-right/{appName}/details",
     data["applications"]?[appName] is JsonNode application ? Results.Json(application) : Results.NotFound());
 app.MapGet("/api/barcodes/clientes/tarjeta/{tarjeta}", (string tarjeta) => Wrapped(Find("clientes", "tarjeta", tarjeta)));
 app.MapGet("/api/barcodes/trabajadores/tarjeta/{tarjeta}", (string tarjeta) => Wrapped(Find("trabajadores", "tarjeta", tarjeta)));
+app.MapGet("/api/configuracion/cliente", () => Results.Json(data["configuracion_cliente"]));
+app.MapPost("/api/recomendaciones/estadisticas/venta", async (HttpRequest request) =>
+{
+    Keep("estadisticas.txt", await new StreamReader(request.Body).ReadToEndAsync());
+    return Results.Ok();
+});
 
 // The update folder: a listing that links every file in updates/, the files, and the remote log.
 app.MapGet("/updates/", () => Results.Content(
