@@ -12,6 +12,16 @@ namespace System
         public static TValue GetValueOrDefault<TKey, TValue>(this Collections.Generic.IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
             dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 
+        extension(nuint)
+        {
+            public static bool TryParse(string? s, out nuint result)
+            {
+                var parsed = ulong.TryParse(s, out var value) && (UIntPtr.Size == 8 || value <= uint.MaxValue);
+                result = parsed ? (nuint)value : 0;
+                return parsed;
+            }
+        }
+
         extension(string)
         {
             public static string Join<T>(char separator, Collections.Generic.IEnumerable<T> values) => string.Join(separator.ToString(), values);
@@ -40,3 +50,26 @@ namespace System
             Threading.Tasks.Task.Run(() => content.ReadAsStreamAsync()).GetAwaiter().GetResult();
     }
 }
+
+#if WINFORMS
+namespace System.Windows.Forms
+{
+    internal enum HighDpiMode
+    {
+        DpiUnaware,
+        SystemAware,
+        PerMonitor,
+        PerMonitorV2,
+        DpiUnawareGdiScaled
+    }
+
+    internal static class ApplicationShims
+    {
+        extension(Application)
+        {
+            /// <summary>net48 takes the DPI mode from the manifest; here the call changes nothing.</summary>
+            public static bool SetHighDpiMode(HighDpiMode highDpiMode) => false;
+        }
+    }
+}
+#endif

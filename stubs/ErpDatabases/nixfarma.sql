@@ -1,5 +1,5 @@
 -- Stand-in Nixfarma database (Oracle, schema appul) for SQLite: the tables and columns the code reads.
--- Load with: sed "s/@PUESTO@/$(hostname -s)/" nixfarma.sql | sqlite3 nixfarma.db
+-- Load with: sed "s/@PUESTO@/$(hostname -s)/g" nixfarma.sql | sqlite3 nixfarma.db
 CREATE TABLE ah_ventas (operacion INTEGER, puesto TEXT, emp_codigo TEXT, operacion_grupo INTEGER);
 CREATE TABLE ah_venta_lineas (emp_codigo TEXT, vta_operacion INTEGER, linea_venta INTEGER, operacion_grupo INTEGER,
   linea_grupo INTEGER, art_codigo TEXT, art_descripcion TEXT, situacion TEXT);

@@ -1,27 +1,26 @@
 // Stand-in for the WebView2 browser control, which can't run here: it renders no page. It shows
-// the address it was sent to, keeps and logs the scripts it is given, and lets a caller play the
-// page's part.
+// the address it was sent to, keeps and logs the scripts it is given in order, and lets a caller
+// play the page's part (RaiseWebMessageReceived, RaiseWindowCloseRequested).
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
+using NLog;
 
 namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : Control
     {
-        private Uri? _source;
+        public CoreWebView2CreationProperties? CreationProperties { get; set; }
 
         public CoreWebView2? CoreWebView2 { get; private set; }
 
         public Uri? Source
         {
-            get => _source;
+            get => CoreWebView2?.Source is { Length: > 0 } source ? new Uri(source) : null;
             set { EnsureCore().Navigate(value?.ToString() ?? "about:blank"); }
         }
 
-        public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
-
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null, object? controllerOptions = null)
         {
             EnsureCore();
             return Task.CompletedTask;
@@ -29,17 +28,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
         private CoreWebView2 EnsureCore() => CoreWebView2 ??= new CoreWebView2(this);
 
-        internal void OnNavigated(string uri)
-        {
-            _source = new Uri(uri);
-            Invalidate();
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            e.Graphics.DrawString(_source?.ToString() ?? "", Font, Brushes.Black, 10, 10);
+            e.Graphics.DrawString(CoreWebView2?.Source ?? "", Font, Brushes.Black, 10, 10);
         }
     }
 }
@@ -48,15 +40,56 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
+        public static string GetAvailableBrowserVersionString() => "stand-in " + typeof(CoreWebView2Environment).Assembly.GetName().Version;
+    }
+
+    public class CoreWebView2CreationProperties
+    {
+        public string? UserDataFolder { get; set; }
     }
 
     public class CoreWebView2
     {
-        private readonly WinForms.WebView2 _owner;
+        private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+        private readonly Control _owner;
+        private readonly List<string> _scripts = new();
 
-        internal CoreWebView2(WinForms.WebView2 owner) => _owner = owner;
+        internal CoreWebView2(Control owner) => _owner = owner;
 
-        public void Navigate(string uri) => _owner.OnNavigated(uri);
+        public string Source { get; private set; } = "";
+
+        /// <summary>The scripts given to the browser, in order.</summary>
+        public IReadOnlyList<string> Scripts => _scripts;
+
+        public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+        public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
+        public event EventHandler<object>? WindowCloseRequested;
+
+        public void Navigate(string uri)
+        {
+            Source = uri;
+            _logger.Info("WebView2 (stand-in) navega a " + uri);
+            _owner.Invalidate();
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
+        }
+
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) => Keep(javaScript);
+
+        public Task<string> ExecuteScriptAsync(string javaScript) => Keep(javaScript);
+
+        private Task<string> Keep(string javaScript)
+        {
+            _scripts.Add(javaScript);
+            _logger.Debug("WebView2 (stand-in) script: " + javaScript);
+            return Task.FromResult("null");
+        }
+
+        /// <summary>Plays the page's part: what window.chrome.webview.postMessage would send.</summary>
+        public void RaiseWebMessageReceived(string webMessageAsJson) =>
+            WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(webMessageAsJson));
+
+        /// <summary>Plays the page's part: what window.close() would do.</summary>
+        public void RaiseWindowCloseRequested() => WindowCloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -64,5 +97,16 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2NavigationCompletedEventArgs(bool isSuccess) => IsSuccess = isSuccess;
 
         public bool IsSuccess { get; }
+
+        public int HttpStatusCode => IsSuccess ? 200 : 0;
+
+        public string WebErrorStatus => IsSuccess ? "Unknown" : "ConnectionAborted";
+    }
+
+    public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
+    {
+        public CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson) => WebMessageAsJson = webMessageAsJson;
+
+        public string WebMessageAsJson { get; }
     }
 }

@@ -28,6 +28,8 @@ app.Use(async (context, next) =>
     await next();
 });
 
+JsonArray List(string kind, string cn) => data[kind]?[cn]?.AsArray() ?? new JsonArray();
+
 JsonNode? Find(string list, string key, string value) =>
     data[list]?.AsArray().FirstOrDefault(item => item?[key]?.GetValue<string>() == value);
 
@@ -42,6 +44,22 @@ app.MapGet("/api/management/applications/client/access-right/{appName}/details",
     data["applications"]?[appName] is JsonNode application ? Results.Json(application) : Results.NotFound());
 app.MapGet("/api/barcodes/clientes/tarjeta/{tarjeta}", (string tarjeta) => Wrapped(Find("clientes", "tarjeta", tarjeta)));
 app.MapGet("/api/barcodes/trabajadores/tarjeta/{tarjeta}", (string tarjeta) => Wrapped(Find("trabajadores", "tarjeta", tarjeta)));
+// Recommendations: the lists of data.json by national code; the check says which of them have items.
+app.MapGet("/api/recomendaciones/check/codigo-nacional/{cn}", (string cn) =>
+    List("sustitutivas", cn).Count == 0 && List("cruzadas", cn).Count == 0
+        ? Wrapped(null)
+        : Wrapped(new JsonObject { ["sustitutiva"] = List("sustitutivas", cn).Count > 0, ["ventaCruzada"] = List("cruzadas", cn).Count > 0 }));
+app.MapGet("/api/recomendaciones/sustituciones/codigo-nacional/{cn}", (string cn) =>
+    List("sustitutivas", cn).Count > 0 ? Results.Json(List("sustitutivas", cn)) : Results.NotFound());
+app.MapGet("/api/recomendaciones/ventas-cruzadas/codigo-nacional/{cn}", (string cn) =>
+    List("cruzadas", cn).Count > 0 ? Results.Json(List("cruzadas", cn)) : Results.NotFound());
+app.MapGet("/api/barcodes/promociones-campanias/codigo-nacional/{cn}", (string cn) =>
+    data["promociones_habilitadas"]?.GetValue<bool>() != true ? Results.StatusCode(403) : Wrapped(data["promociones"]?[cn]));
+app.MapPost("/api/management/applications/client/instances/notify", async (HttpRequest request) =>
+{
+    Keep("instancias.txt", await new StreamReader(request.Body).ReadToEndAsync());
+    return Results.NoContent();
+});
 app.MapGet("/api/configuracion/cliente", () => Results.Json(data["configuracion_cliente"]));
 app.MapPost("/api/recomendaciones/estadisticas/venta", async (HttpRequest request) =>
 {

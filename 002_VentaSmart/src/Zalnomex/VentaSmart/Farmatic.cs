@@ -187,7 +187,7 @@ class Farmatic
         _logger.Warn("Application.Run() ha terminado - el bucle de mensajes WinForms se cerró");
 
         // Keeps the tray icon and window manager reachable for the whole message loop.
-        GC.KeepAlive(notifyIcon);
+        notifyIcon.Dispose();
         GC.KeepAlive(windowsManager);
         windowsManager.StopMonitoring();
     }
@@ -196,7 +196,7 @@ class Farmatic
     /// Builds the tray menu; its single item shuts down the popups and the barcode reader hook
     /// before ending the message loop.
     /// </summary>
-    private static ContextMenuStrip GetMenuContextual(Services.IPopupService popupService)
+    internal static ContextMenuStrip GetMenuContextual(Services.IPopupService popupService)
     {
         var contextMenu = new ContextMenuStrip();
 
@@ -336,7 +336,7 @@ class Farmatic
     /// Returns the highest Temporales Id for this workstation with IdMotivo 3, or 0 when there is
     /// none.
     /// </summary>
-    private static int GetLastOperacionTemporalCanceledNumberInDb()
+    internal static int GetLastOperacionTemporalCanceledNumberInDb()
     {
         try
         {

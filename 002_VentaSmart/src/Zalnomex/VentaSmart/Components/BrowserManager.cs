@@ -42,7 +42,7 @@ internal class BrowserManager
     /// Remueve la necesidad de almacenar el ambiente; se asume que la configuración se realiza desde afuera.
     /// </summary>
     /// <param name="initialUrl">URL inicial a cargar ("about:blank" no navega).</param>
-    public void Initialize(string initialUrl)
+    public void Initialize(string initialUrl = "about:blank")
     {
         // Idempotent; Browser stays null until this runs, so it must precede any form
         // construction.

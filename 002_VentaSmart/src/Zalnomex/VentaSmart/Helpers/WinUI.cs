@@ -4,7 +4,7 @@ using System.Text;
 using System.Windows.Forms;
 using NLog;
 using Zalnomex.VentaSmart.Models;
-using static Zalnomex.VentaSmart.General.Win32;
+using static Zalnomex.VentaSmart.Helpers.Win32;
 using UIA = Interop.UIAutomationClient;
 
 namespace Zalnomex.VentaSmart.Helpers;

@@ -407,7 +407,7 @@ namespace Zalnomex.VentaSmart.Services
             return false;
         }
 
-        private static bool TryReadLastVentaFromDb(out (int NumeroVenta, int CodigoVendedor, string NombreVendedor) lastVenta)
+        internal static bool TryReadLastVentaFromDb(out (int NumeroVenta, int CodigoVendedor, string NombreVendedor) lastVenta)
         {
             // Default when no sale exists for this station or the query fails; both return paths
             // leave this tuple unless a row was read.

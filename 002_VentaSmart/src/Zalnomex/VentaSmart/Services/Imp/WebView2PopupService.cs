@@ -8,7 +8,7 @@ using Microsoft.Web.WebView2.WinForms;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using static Zalnomex.VentaSmart.Windows.User32;
+using static Zalnomex.VentaSmart.Helpers.Win32;
 using Newtonsoft.Json;
 using System.Text;
 using System.Text.Encodings.Web;
