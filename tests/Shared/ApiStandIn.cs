@@ -5,7 +5,7 @@ using System.Net.Sockets;
 /// The API stand-in of stubs/ZalnomexApi, started on a free port of 127.0.0.1 in a folder of its
 /// own, answering from the given data file (its shipped data.json by default).
 /// </summary>
-internal sealed class ApiStandIn : IDisposable
+public sealed class ApiStandIn : IDisposable
 {
     private readonly Process _process;
 

@@ -19,7 +19,7 @@ internal sealed class ProgramRun : IDisposable
         foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
         {
             var name = Path.GetFileName(file);
-            if (name.EndsWith(".dll") || name.EndsWith(".exe") || name.EndsWith(".config") || name.EndsWith(".so"))
+            if (name.EndsWith(".dll") || name.EndsWith(".exe") || name.EndsWith(".config") || name.EndsWith(".so") || name.EndsWith(".ico"))
             {
                 File.Copy(file, Path.Combine(Folder, name.Replace(exeName, ExeName)));
             }

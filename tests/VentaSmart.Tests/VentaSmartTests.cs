@@ -1,0 +1,232 @@
+using System.Reflection;
+using Newtonsoft.Json;
+using Zalnomex.VentaSmart;
+using Zalnomex.VentaSmart.Components;
+using Zalnomex.VentaSmart.Configuration;
+using Zalnomex.VentaSmart.Helpers;
+using Zalnomex.VentaSmart.Services;
+using Zalnomex.VentaSmart.Services.Imp;
+using Zalnomex.VentaSmart.Services.Zalnomex.Rest;
+
+[Collection("VentaSmart")]
+public class VentaSmartTests
+{
+    private readonly VentaSmartFixture _fixture;
+    private readonly ZalnomexRestService _rest;
+
+    public VentaSmartTests(VentaSmartFixture fixture)
+    {
+        _fixture = fixture;
+        _rest = new ZalnomexRestService(new ApiConnection { ApiUrl = fixture.Api.Url, Token = "token-local", PopupUrl = fixture.Api.Url + "/web/popup" });
+        typeof(Farmatic).GetField("_connectionString", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "Server=local;Database=Farmatic;User Id=u;Password=p");
+        typeof(Farmatic).GetField("_puestoName", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, VentaSmartFixture.Puesto);
+    }
+
+    private static string Message(string method, params object[] args) => JsonConvert.SerializeObject(new { method, args = args.Select(a => a.ToString()) });
+
+    [Fact]
+    public void ConfigurationUpdaterReplacesApplicationKeepingPublisherAndNameAndMergesTheRest()
+    {
+        var iniPath = Path.Combine(AppContext.BaseDirectory, "config.ini");
+        File.WriteAllText(iniPath, "[Application]\nPublisher=Zalnomex\nName=VentaSmart\nViejo=1\n[API]\nApiUrl=http://a\n[Otra]\nA=1\n");
+        try
+        {
+            ConfigurationUpdater.UpdateIniFromSettings(new Dictionary<string, Dictionary<string, object>>
+            {
+                ["Application"] = new() { ["ERP"] = "farmatic", ["PromocionEnabled"] = true, ["KeyUpCount"] = 2L },
+                ["API"] = new() { ["Token"] = "t" },
+                ["Nueva"] = new() { ["B"] = true },
+            });
+
+            Assert.Equal(new[]
+            {
+                "[Application]", "ERP=\"farmatic\"", "PromocionEnabled=true", "KeyUpCount=2", "Publisher=Zalnomex", "Name=VentaSmart", "",
+                "[API]", "ApiUrl=http://a", "Token=t", "",
+                "[Otra]", "A=1", "",
+                "[Nueva]", "B=True", "",
+            }, File.ReadAllLines(iniPath));
+        }
+        finally
+        {
+            File.Delete(iniPath);
+        }
+    }
+
+    [Fact]
+    public void RestServiceStatusHandling()
+    {
+        Assert.False(_rest.CheckRecomendacionByCodigoNacioanal("611111")!.sustitutiva);
+        Assert.Empty(_rest.GetSustitutivasAsync("611111"));
+        Assert.Null(_rest.CheckPromocionByCodigoNacioanal("600005"));
+        Assert.Null(_rest.GetCodigoClienteByNumeroTarjeta("CLI0077"));
+        Assert.Null(_rest.GetCodigoClienteByNumeroTarjeta("NOPE"));
+        Assert.Equal(1001, _rest.GetCodigoClienteByNumeroTarjeta("CLI1001"));
+
+        var otherToken = new ZalnomexRestService(new ApiConnection { ApiUrl = _fixture.Api.Url, Token = "otro", PopupUrl = "" });
+        var error = Assert.Throws<Exception>(() => otherToken.CheckRecomendacionByCodigoNacioanal("600001"));
+        Assert.Contains("Unauthorized", error.Message);
+    }
+
+    [Fact]
+    public void PopupOpensForListsAndHydratesOnlyAfterItsOwnReady()
+    {
+        var popup = new RecordedPopupService();
+        PopupCoordinator.Inicializar(popup);
+        PopupCoordinator.CerrarPopup();
+        var setup = new PopupRecomendacionSetup();
+
+        PopupFlowManager.ProcesarPopupParaCN("611111", setup, _rest);
+        Assert.True(ProgramRun.WaitFor(() => PopupFlowManager.NoTieneSustitutivasNiCruzadas));
+        Assert.Empty(popup.Calls);
+
+        var traceId = PopupFlowManager.ProcesarPopupParaCN("600001", setup, _rest);
+        Assert.True(ProgramRun.WaitFor(() => PopupFlowManager.TieneSustitutivas && PopupFlowManager.TieneCruzadas));
+        Thread.Sleep(400);
+        PopupCoordinator.MarcarListo(Guid.NewGuid());
+        Thread.Sleep(400);
+        Assert.Equal(new[] { $"show 600001 {traceId} s=True c=True" }, popup.Calls);
+
+        PopupCoordinator.MarcarListo(traceId);
+        Assert.True(ProgramRun.WaitFor(() => popup.Calls.Length == 3));
+        var sustitutivas = popup.Calls.Single(c => c.StartsWith("recibirSustitutivas "));
+        var cruzadas = popup.Calls.Single(c => c.StartsWith("recibirCruzadas "));
+        Assert.Contains("\"700001\"", sustitutivas);
+        Assert.Contains("\"800001\"", cruzadas);
+
+        PopupFlowManager.Relaunch(traceId, "600001", new PopupRecomendacionSetup { SustitutivaDisabled = true });
+        PopupCoordinator.MarcarListo(traceId);
+        Assert.True(ProgramRun.WaitFor(() => popup.Calls.Length == 6));
+        Assert.Equal($"show 600001 {traceId} s=False c=True", popup.Calls[3]);
+        Assert.Equal(new[] { cruzadas, sustitutivas }, popup.Calls.Skip(4).OrderBy(c => c));
+        PopupCoordinator.CerrarPopup();
+    }
+
+    [Fact]
+    public void PopupMessagesRaiseTheirEventsAndDropBadValues()
+    {
+        BrowserManager.Instance.Initialize();
+        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token-local");
+        var context = new PumpedContext();
+        service.Initialize(context);
+        BrowserManager.Instance.EnsureCoreWebView2InitializedAsync().Wait();
+        var events = new List<string>();
+        service.SustitucionClicked += (_, e) => { lock (events) events.Add($"vs {e.Item1} {e.Item2} {e.Item3}"); };
+        service.VentasCruzadasClicked += (_, e) => { lock (events) events.Add($"vc {e.Item1} {e.Item2} {e.Item3}"); };
+        service.SustitutivasFilled += (_, e) => { lock (events) events.Add($"fs {e.Item1} {e.Item2} {e.Item3}"); };
+        service.CruzadasFilled += (_, e) => { lock (events) events.Add($"fc {e.Item1} {e.Item2} {e.Item3}"); };
+        var page = BrowserManager.Instance.Browser.CoreWebView2!;
+        var t = Guid.NewGuid();
+
+        page.RaiseWebMessageReceived(Message("notifySustitucion", "700001", t, 12));
+        page.RaiseWebMessageReceived(Message("notifyVentasCruzadas", "800001", t, 12));
+        page.RaiseWebMessageReceived(Message("notifySustitutivasItemsFilled", 3, t, 12));
+        page.RaiseWebMessageReceived(Message("notifyCruzadasItemsFilled", 2, t, 12));
+        page.RaiseWebMessageReceived(Message("notifySustitucion", "700001", "no-guid", 12));
+        page.RaiseWebMessageReceived(Message("notifyVentasCruzadas", "800001", t, -1));
+        page.RaiseWebMessageReceived(Message("notifySustitutivasItemsFilled", "3.0", t, 12));
+        page.RaiseWebMessageReceived(Message("notifyCruzadasItemsFilled", 2, t));
+
+        Assert.True(ProgramRun.WaitFor(() => { lock (events) return events.Count == 4; }));
+        Thread.Sleep(300);
+        Assert.Equal(new[] { $"fc 2 {t} 12", $"fs 3 {t} 12", $"vc 800001 {t} 12", $"vs 700001 {t} 12" }, events.OrderBy(e => e));
+
+        PopupCoordinator.Inicializar(new RecordedPopupService());
+        PopupCoordinator.MostrarSiempre(t, "600001", new PopupRecomendacionSetup());
+        page.RaiseWebMessageReceived(Message("__close"));
+        Assert.True(context.RunUntil(() => !PopupCoordinator.EsPopupMostrado()));
+    }
+
+    [Fact]
+    public void PopupPathEndToEnd()
+    {
+        BrowserManager.Instance.Initialize();
+        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token-local");
+        var context = new PumpedContext();
+        service.Initialize(context);
+        PopupCoordinator.Inicializar(service);
+        PopupCoordinator.CerrarPopup();
+        Guid? clicked = null;
+        service.SustitucionClicked += (_, e) => clicked = e.Item2;
+        var browser = BrowserManager.Instance.Browser;
+
+        var traceId = PopupFlowManager.ProcesarPopupParaCN("600001", new PopupRecomendacionSetup(), _rest);
+
+        Assert.True(context.RunUntil(() => browser.Source?.ToString().Contains($"product=600001&token=") == true && browser.Source.ToString().Contains($"traceId={traceId}")));
+        Assert.True(browser.FindForm()!.Visible);
+        var page = browser.CoreWebView2!;
+        page.RaiseWebMessageReceived(Message("notifyPopupReady", traceId));
+        Assert.True(context.RunUntil(() => page.Scripts.Any(s => s.StartsWith("recibirSustitutivas([")) && page.Scripts.Any(s => s.StartsWith("recibirCruzadas(["))));
+        page.RaiseWebMessageReceived(Message("notifySustitucion", "700001", traceId, 0));
+        Assert.True(context.RunUntil(() => clicked == traceId));
+        service.ClosePopup();
+    }
+
+    [Fact]
+    public void SaleCloseNeedsGreaterIdAndLineDeletionSameOrGreater()
+    {
+        var service = new FarmaticWindowService(new WindowOptions { WindowMain = "Farmatic", WindowMainPattern = "^Farmatic" }, new RecordedPopupService(), _rest);
+        bool Detect(string name) => (bool)typeof(FarmaticWindowService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;
+
+        Farmatic.SetLastCierreDeVentaNumber(119);
+        Assert.True(Detect("DetectIfCierreVentaWasSuccess"));
+        Assert.Equal(120, Farmatic.GetLastCierreDeVentaNumber());
+        Assert.False(Detect("DetectIfCierreVentaWasSuccess"));
+
+        Farmatic.SetLastBorradoLineasVentaNumber(45);
+        Assert.True(Detect("DetectIfBorradoLineasVentaWasDone"));
+        Farmatic.SetLastBorradoLineasVentaNumber(46);
+        Assert.False(Detect("DetectIfBorradoLineasVentaWasDone"));
+    }
+
+    [Fact]
+    public void SaleLogFollowsPopupEventsAndMovesToClosedOnConfirmedClose()
+    {
+        Farmatic.SetLastOperacionTemporalCanceledNumber(7);
+        var popup = new RecordedPopupService();
+        PopupCoordinator.Inicializar(popup);
+        PopupCoordinator.CerrarPopup();
+        FarmaticControlFocusEventHelper.SetHook(IntPtr.Zero, popup, _rest);
+
+        FarmaticControlFocusEventHelper.OnFocoLineaVenta((IntPtr)5, "600001");
+        // Both lists answered, so no task of this popup is left to open one in a later test.
+        Assert.True(ProgramRun.WaitFor(() => PopupFlowManager.TieneSustitutivas && PopupFlowManager.TieneCruzadas));
+        var p1 = File.ReadAllLines("ventas/current/venta.txt").Single(l => l.Contains(";op=p1;"));
+        var traceId = Guid.Parse(p1.Split(';')[1].Substring("traceId=".Length));
+        FarmaticControlFocusEventHelper.WriteRealItemsForOperacion(traceId, (UIntPtr)5, "fs", 2);
+        FarmaticControlFocusEventHelper.WriteRecomendacionSeleccionada(traceId, (UIntPtr)5, "vs", "700001");
+        FarmaticControlFocusEventHelper.SetCurrentRecomendacionHasCruzada(true);
+        FarmaticWindowService.SetCodigoNacionalWrote(true);
+        FarmaticControlFocusEventHelper.OnFocoLineaVenta((IntPtr)5, "700001");
+        FarmaticControlFocusEventHelper.OnFocoLineaVenta((IntPtr)5, "600001");
+        Assert.True(FarmaticControlFocusEventHelper.IsFromRelaunchedPopup());
+
+        FarmaticControlFocusEventHelper.WaitUntilVentaGrillaHaveFocusForCierreDeVenta();
+
+        Assert.True(ProgramRun.WaitFor(() => File.Exists("ventas/closed/VID1000.txt")));
+        Assert.False(File.Exists("ventas/current/venta.txt"));
+        var lines = File.ReadAllLines("ventas/closed/VID1000.txt").Select(l => l.Substring(l.IndexOf(";op=") + 1)).ToArray();
+        Assert.Equal(new[] { "op=cfg;cn=600001;cfg_vs=true;cfg_vc=true", "op=p1;cn=600001", "op=fs;cn=600001;items=2", "op=vs;cn=700001", "op=p2;cn=600001", "op=vf;cn=;ve=MARTA" }, lines);
+        Assert.All(File.ReadAllLines("ventas/closed/VID1000.txt").Take(5), l => Assert.Contains($"traceId={traceId};", l));
+        PopupCoordinator.CerrarPopup();
+    }
+}
+
+public class VentaSmartProgramTests
+{
+    [Fact]
+    public void StartsFarmaticProfileFromInitSettingsAndNotifiesTheApi()
+    {
+        using var api = new ApiStandIn();
+        using var run = new ProgramRun("Zalnomex.VentaSmart.exe");
+        run.WriteConfig(api.ApiSection + "[Application]\nERP=unycop\n");
+        FarmaticSeed.Seed(run.PathOf("Farmatic.db"), Environment.MachineName);
+
+        run.StartProgram();
+
+        Assert.True(ProgramRun.WaitFor(() => api.Received("instancias.txt").Contains("\"erp\":\"Farmatic\""), 30), run.Log);
+        Assert.Contains("Iniciando Application.Run()", run.Log);
+        Assert.Contains("init: DB última venta Id: 1000", run.Log);
+        Assert.Contains("ERP=\"farmatic\"", File.ReadAllText(run.PathOf("config.ini")));
+        Assert.True(Directory.Exists(run.PathOf("ventas/post-error")));
+    }
+}
