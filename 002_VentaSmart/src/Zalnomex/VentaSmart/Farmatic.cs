@@ -126,6 +126,32 @@ class Farmatic
         }
         // ====================================================================
 
+        var popupService = IniciarPopupService(apiConnection);
+
+        // Window monitoring starts only after the popup service and coordinator are ready, since
+        // the window service is given the popup service.
+        var farmaticWindowService = new FarmaticWindowService(new()
+        {
+            WindowMain = appConfig.WindowMain,
+            WindowMainPattern = appConfig.WindowMainPattern,
+        }, popupService, zalnomexService);
+        var windowsManager = new WindowManager(farmaticWindowService);
+        windowsManager.StartMonitoring();
+        _logger.Info("monitoring started");
+        
+        RunBandeja(popupService, zalnomexService, ErpName);
+
+        // Keeps the window manager reachable for the whole message loop.
+        GC.KeepAlive(windowsManager);
+        windowsManager.StopMonitoring();
+    }
+
+    /// <summary>
+    /// Popup service over the shared browser, initialized on the UI thread's context and handed to
+    /// the popup coordinator; every ERP profile starts it the same way.
+    /// </summary>
+    internal static Zalnomex.VentaSmart.Services.Imp.WebView2PopupService IniciarPopupService(ApiConnection apiConnection)
+    {
         // Inicializar BrowserManager en el hilo actual
         BrowserManager.Instance.Initialize();
         _logger.Info("BrowserManager inicializado en hilo STA");
@@ -149,17 +175,15 @@ class Farmatic
         // Inicializar coordinador de popups para evitar pantallas en negro
         PopupCoordinator.Inicializar(popupService);
 
-        // Window monitoring starts only after the popup service and coordinator are ready, since
-        // the window service is given the popup service.
-        var farmaticWindowService = new FarmaticWindowService(new()
-        {
-            WindowMain = appConfig.WindowMain,
-            WindowMainPattern = appConfig.WindowMainPattern,
-        }, popupService, zalnomexService);
-        var windowsManager = new WindowManager(farmaticWindowService);
-        windowsManager.StartMonitoring();
-        _logger.Info("monitoring started");
-        
+        return popupService;
+    }
+
+    /// <summary>
+    /// Tray icon with "Salir", the instance notification for the ERP and the WinForms message
+    /// loop, until "Salir" ends it.
+    /// </summary>
+    internal static void RunBandeja(Services.IPopupService popupService, ZalnomexRestService zalnomexService, string erpName)
+    {
         var notifyIcon = new NotifyIcon();
 
         notifyIcon.ContextMenuStrip = GetMenuContextual(popupService);
@@ -172,7 +196,7 @@ class Farmatic
         {
             try
             {
-                var appInstanceInfo = ApplicationInstanceInfo.GetForERP(Farmatic.ErpName);
+                var appInstanceInfo = ApplicationInstanceInfo.GetForERP(erpName);
                 zalnomexService.NotifiyCurrentApplication(appInstanceInfo);
             }
             catch (Exception ex)
@@ -186,17 +210,14 @@ class Farmatic
         System.Windows.Forms.Application.Run();
         _logger.Warn("Application.Run() ha terminado - el bucle de mensajes WinForms se cerró");
 
-        // Keeps the tray icon and window manager reachable for the whole message loop.
         notifyIcon.Dispose();
-        GC.KeepAlive(windowsManager);
-        windowsManager.StopMonitoring();
     }
 
     /// <summary>
     /// Builds the tray menu; its single item shuts down the popups and the barcode reader hook
     /// before ending the message loop.
     /// </summary>
-    internal static ContextMenuStrip GetMenuContextual(Services.IPopupService popupService)
+    private static ContextMenuStrip GetMenuContextual(Services.IPopupService popupService)
     {
         var contextMenu = new ContextMenuStrip();
 
