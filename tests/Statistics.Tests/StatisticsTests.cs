@@ -105,26 +105,26 @@ public class StatisticsTests : IDisposable
         var statistics = Statistics(ventaId, SaleLog);
         statistics.Operaciones.Add(new RecomendacionVentaStatistics.Operacion { TraceId = "t-missing", MedicamentoOrigen = "600010" });
 
-        IEnumerable<string> records;
+        List<(string, string, string, int, string, string)> records;
         switch (erp)
         {
             case "farmatic":
                 Seed("farmatic.sql", "Farmatic.db");
                 AnalyzerFarmatic._puestoNombre = Puesto;
                 AnalyzerFarmatic.SetConnectionString("Server=local;Database=Farmatic;User Id=u;Password=p");
-                records = AnalyzerFarmatic.AnalyzeCustom(ventaId, SaleLog, statistics).Select(r => $"{r.Item1};{r.Item2};{r.Item3};{r.Item4};{r.Item5};{r.Item6}");
+                records = AnalyzerFarmatic.AnalyzeCustom(ventaId, SaleLog, statistics);
                 break;
             case "nixfarma":
                 Seed("nixfarma.sql", "nixfarma.db");
                 AnalyzerNixfarma._puestoNombre = Puesto;
                 AnalyzerNixfarma.SetConnectionString("User Id=u;Password=p;Data Source=127.0.0.1:1521/nixfarma");
-                records = AnalyzerNixfarma.AnalyzeCustom(ventaId, SaleLog, statistics).Select(r => $"{r.Item1};{r.Item2};{r.Item3};{r.Item4};{r.Item5};{r.Item6}");
+                records = AnalyzerNixfarma.AnalyzeCustom(ventaId, SaleLog, statistics);
                 break;
             default:
                 Seed("unycop-ventas.sql", "Ventas.db");
                 Seed("unycop-curventa.sql", "CurVenta.db");
                 AnalyzerUnycop.SetConnectionStringVentas(@"Provider=Microsoft.ACE.OLEDB.12.0;Data Source=C:\FarmaWin\Datos\Ventas.accdb;Mode=Read;");
-                records = AnalyzerUnycop.AnalyzeCustom(ventaId, SaleLog, statistics).Select(r => $"{r.Item1};{r.Item2};{r.Item3};{r.Item4};{r.Item5};{r.Item6}");
+                records = AnalyzerUnycop.AnalyzeCustom(ventaId, SaleLog, statistics);
                 break;
         }
 
@@ -141,7 +141,7 @@ public class StatisticsTests : IDisposable
             "t9;600009;p1_vs;4;700009;SUSTITUTIVA_REGISTERED_IN_SALE",
             "t9;600009;p2_vc;5;800009;CRUZADA_REGISTERED_IN_SALE",
             "t-missing;600010;x;0;600010;MISSING",
-        }, records);
+        }, records.Select(r => $"{r.Item1};{r.Item2};{r.Item3};{r.Item4};{r.Item5};{r.Item6}"));
     }
 
     [Fact]

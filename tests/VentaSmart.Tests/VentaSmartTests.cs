@@ -22,6 +22,15 @@ public class VentaSmartTests
         typeof(Farmatic).GetField("_puestoName", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, VentaSmartFixture.Puesto);
     }
 
+    /// <summary>The popup service over the shared browser, as the ERP profiles start it.</summary>
+    private WebView2PopupService NewPopupService(PumpedContext context)
+    {
+        BrowserManager.Instance.Initialize();
+        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token-local");
+        service.Initialize(context);
+        return service;
+    }
+
     private static string Message(string method, params object[] args) => JsonConvert.SerializeObject(new { method, args = args.Select(a => a.ToString()) });
 
     [Fact]
@@ -104,10 +113,8 @@ public class VentaSmartTests
     [Fact]
     public void PopupMessagesRaiseTheirEventsAndDropBadValues()
     {
-        BrowserManager.Instance.Initialize();
-        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token-local");
         var context = new PumpedContext();
-        service.Initialize(context);
+        var service = NewPopupService(context);
         BrowserManager.Instance.EnsureCoreWebView2InitializedAsync().Wait();
         var events = new List<string>();
         service.SustitucionClicked += (_, e) => { lock (events) events.Add($"vs {e.Item1} {e.Item2} {e.Item3}"); };
@@ -139,10 +146,8 @@ public class VentaSmartTests
     [Fact]
     public void PopupPathEndToEnd()
     {
-        BrowserManager.Instance.Initialize();
-        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token-local");
         var context = new PumpedContext();
-        service.Initialize(context);
+        var service = NewPopupService(context);
         PopupCoordinator.Inicializar(service);
         PopupCoordinator.CerrarPopup();
         Guid? clicked = null;
