@@ -27,6 +27,39 @@ namespace System
             public static string Join<T>(char separator, Collections.Generic.IEnumerable<T> values) => string.Join(separator.ToString(), values);
         }
 
+        extension(Diagnostics.Process)
+        {
+            /// <summary>
+            /// The running processes of a program, as Windows lists them by name. Mono names every other
+            /// Mono process after the runtime (mono-sgen), so there a Mono process whose command line runs
+            /// "&lt;name&gt;.exe" is one of them too.
+            /// </summary>
+            public static Diagnostics.Process[] GetProcessesByProgramName(string processName)
+            {
+                var processes = new Collections.Generic.List<Diagnostics.Process>(Diagnostics.Process.GetProcessesByName(processName));
+                if (Type.GetType("Mono.Runtime") == null)
+                    return processes.ToArray();
+                foreach (var process in Diagnostics.Process.GetProcesses())
+                {
+                    try
+                    {
+                        if (processes.Exists(p => p.Id == process.Id) || !process.ProcessName.StartsWith("mono", StringComparison.Ordinal))
+                            continue;
+                        // The assembly is the first argument after the runtime's options.
+                        var assembly = Linq.Enumerable.FirstOrDefault(Linq.Enumerable.Skip(IO.File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0'), 1), a => !a.StartsWith("-", StringComparison.Ordinal));
+                        if (assembly != null && IO.Path.GetExtension(assembly).Equals(".exe", StringComparison.OrdinalIgnoreCase)
+                            && IO.Path.GetFileNameWithoutExtension(assembly) == processName)
+                            processes.Add(process);
+                    }
+                    catch (Exception)
+                    {
+                        // The process ended while it was read.
+                    }
+                }
+                return processes.ToArray();
+            }
+        }
+
         public static string[] Split(this string text, char separator, int count) => text.Split(new[] { separator }, count);
 
         public static bool Contains(this string text, string value, StringComparison comparisonType) => text.IndexOf(value, comparisonType) >= 0;

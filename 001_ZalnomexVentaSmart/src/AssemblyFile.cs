@@ -53,7 +53,7 @@ namespace Zalnomex.VentaSmart
         public static bool ProcessNameAleradyRunning()
         {
             var processName = GetExecutionFileName();
-            var appProcesses = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(processName));
+            var appProcesses = Process.GetProcessesByProgramName(Path.GetFileNameWithoutExtension(processName));
             return appProcesses.Length > 1;
         }
     }

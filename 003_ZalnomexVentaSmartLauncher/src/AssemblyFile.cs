@@ -47,7 +47,7 @@ namespace Zalnomex.VentaSmart.Launcher
         public static Boolean ProcessNameAleradyRunning()
         {
             var currentAppName = Path.GetFileNameWithoutExtension(GetExecutionFileName());
-            var processList = Process.GetProcessesByName(currentAppName);
+            var processList = Process.GetProcessesByProgramName(currentAppName);
             // The current process is always in the list, so more than one match means another copy
             // is running.
             return processList.Length > 1;

@@ -25,7 +25,7 @@ internal static class AssemblyFile
 
     public static bool ProcessNameAleradyRunning()
     {
-        Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(GetExecutionFileName()));
+        Process[] processes = Process.GetProcessesByProgramName(Path.GetFileNameWithoutExtension(GetExecutionFileName()));
         return processes.Length > 1;
     }
 }

@@ -33,4 +33,22 @@ public class ObserverTests
         Thread.Sleep(2500);
         Assert.DoesNotContain("se detuvo", run.Log);
     }
+
+    [Fact]
+    public void LeavesRunningManagedTargetAlone()
+    {
+        // Under Mono another managed program is listed as mono-sgen; its name comes from its command line.
+        var name = "Zvs" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        using var target = new ProgramRun(Exe, name + ".exe");
+        target.WriteConfig($"[Observer]\nMainApplication={target.WriteScript("idle")}\nIntervalTimeSeconds=60\n");
+        target.StartProgram();
+        using var run = new ProgramRun(Exe);
+        run.WriteConfig($"[Observer]\nMainApplication={target.PathOf(name + ".exe")}\nIntervalTimeSeconds=1\n");
+
+        run.StartProgram();
+
+        Assert.True(ProgramRun.WaitFor(() => run.Log.Contains("Monitoring " + name)), run.Log);
+        Thread.Sleep(2500);
+        Assert.DoesNotContain("se detuvo", run.Log);
+    }
 }

@@ -59,7 +59,7 @@ static class AssemblyFile
         var sessionId = currentProcess.SessionId;
         // The current process counts itself, so more than one match means another copy in this
         // session.
-        var count = Process.GetProcessesByName(accProcessName)
+        var count = Process.GetProcessesByProgramName(accProcessName)
             .Count(p => p.SessionId == sessionId);
 
         return count > 1;

@@ -29,7 +29,7 @@ public static class LectorBarras
     {
         // Kills every process with that name, including ones this class did not start. Each
         // failure is logged and the loop continues.
-        var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(LectorBarrasExeName));
+        var processes = Process.GetProcessesByProgramName(Path.GetFileNameWithoutExtension(LectorBarrasExeName));
         foreach (var process in processes)
         {
             try

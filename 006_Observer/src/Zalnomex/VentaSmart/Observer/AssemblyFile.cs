@@ -44,6 +44,6 @@ internal static class AssemblyFile
 
     public static bool ProcessNameAleradyRunning()
     {
-        return System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(GetExecutionFileName())).Length > 1;
+        return System.Diagnostics.Process.GetProcessesByProgramName(System.IO.Path.GetFileNameWithoutExtension(GetExecutionFileName())).Length > 1;
     }
 }

@@ -35,7 +35,7 @@ internal class Observer
 
         ++_counter;
 
-        if (System.Diagnostics.Process.GetProcessesByName(_processName).Length == 0)
+        if (System.Diagnostics.Process.GetProcessesByProgramName(_processName).Length == 0)
         {
             _logger.Info("Se detecto que " + _processName + " se detuvo.");
             // The launch happens on a separate thread, so the next check can run before the
