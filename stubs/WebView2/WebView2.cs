@@ -1,7 +1,11 @@
 // Stand-in for the WebView2 browser control, which can't run here: it renders no page. It shows
 // the address it was sent to, keeps and logs the scripts it is given in order, and lets a caller
-// play the page's part (RaiseWebMessageReceived, RaiseWindowCloseRequested).
+// play the page's part (RaiseWebMessageReceived, RaiseWindowCloseRequested). For a run, each line
+// appended to page-messages.txt in the working folder is what the page posts (window.chrome.webview
+// .postMessage): it is raised as WebMessageReceived of the browser that navigated last, on its
+// control's thread.
 using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using NLog;
@@ -51,6 +55,10 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
+        private const string PageMessagesFile = "page-messages.txt";
+        private static readonly object _readerLock = new();
+        private static Thread? _pageMessagesReader;
+        private static CoreWebView2? _lastNavigated;
         private readonly Control _owner;
         private readonly List<string> _scripts = new();
 
@@ -70,7 +78,58 @@ namespace Microsoft.Web.WebView2.Core
             Source = uri;
             _logger.Info("WebView2 (stand-in) navega a " + uri);
             _owner.Invalidate();
+            _lastNavigated = this;
+            lock (_readerLock)
+            {
+                if (_pageMessagesReader == null)
+                {
+                    // The lines already in the file when the reader starts are past.
+                    _pageMessagesReader = new Thread(ReadPageMessages) { IsBackground = true };
+                    _pageMessagesReader.Start(File.Exists(PageMessagesFile) ? new FileInfo(PageMessagesFile).Length : 0L);
+                }
+            }
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
+        }
+
+        /// <summary>Plays the whole lines appended to page-messages.txt after the given offset.</summary>
+        private static void ReadPageMessages(object start)
+        {
+            var offset = (long)start;
+            while (true)
+            {
+                Thread.Sleep(100);
+                var info = new FileInfo(PageMessagesFile);
+                if (!info.Exists || info.Length == offset)
+                    continue;
+                if (info.Length < offset)
+                    offset = 0;
+                var bytes = new byte[info.Length - offset];
+                using (var stream = new FileStream(PageMessagesFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    stream.Seek(offset, SeekOrigin.Begin);
+                    bytes = bytes.Take(stream.Read(bytes, 0, bytes.Length)).ToArray();
+                }
+                var end = Array.LastIndexOf(bytes, (byte)'\n');
+                if (end < 0)
+                    continue;
+                offset += end + 1;
+                foreach (var line in Encoding.UTF8.GetString(bytes, 0, end).Split('\n'))
+                {
+                    var message = line.TrimEnd('\r');
+                    var browser = _lastNavigated;
+                    if (message.Length == 0 || browser == null)
+                        continue;
+                    try
+                    {
+                        _logger.Info("WebView2 (stand-in) mensaje de la página: " + message);
+                        browser._owner.BeginInvoke(new Action(() => browser.RaiseWebMessageReceived(message)));
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        _logger.Warn($"WebView2 (stand-in) mensaje de la página no entregado: {message}: {ex.Message}");
+                    }
+                }
+            }
         }
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) => Keep(javaScript);

@@ -144,6 +144,29 @@ public class VentaSmartTests
     }
 
     [Fact]
+    public void PointOfSaleWindowAndFocusOpenThePopupAndWriteTheSaleLog()
+    {
+        var context = new PumpedContext();
+        var service = NewPopupService(context);
+        PopupCoordinator.Inicializar(service);
+        PopupCoordinator.CerrarPopup();
+        var browser = BrowserManager.Instance.Browser;
+        var farmatic = new FarmaticWindowService(new WindowOptions { WindowMain = "Farmatic", WindowMainPattern = "^Farmatic" }, service, _rest);
+        farmatic.RegisterForegroundWindowChangedEvent();
+
+        // What the point of sale does: its main window comes to the front, then a sale line takes the focus.
+        File.AppendAllText("pos-events.txt", "window Farmatic Farmacias\nfocus 600003\n");
+
+        Assert.True(context.RunUntil(() => browser.Source?.ToString().Contains("product=600003&token=") == true && File.Exists("ventas/current/venta.txt")
+            && File.ReadAllText("ventas/current/venta.txt").Contains(";op=p1;cn=600003")));
+        Assert.True(browser.FindForm()!.Visible);
+        Assert.Contains(";op=cfg;cn=600003;cfg_vs=true;cfg_vc=false", File.ReadAllText("ventas/current/venta.txt"));
+        service.ClosePopup();
+        farmatic.UnregisterForegroundWindowChangedEvent();
+        File.Delete("ventas/current/venta.txt");
+    }
+
+    [Fact]
     public void PopupPathEndToEnd()
     {
         var context = new PumpedContext();
@@ -213,6 +236,7 @@ public class VentaSmartTests
         Assert.Equal(new[] { "op=cfg;cn=600001;cfg_vs=true;cfg_vc=true", "op=p1;cn=600001", "op=fs;cn=600001;items=2", "op=vs;cn=700001", "op=p2;cn=600001", "op=vf;cn=;ve=MARTA" }, lines);
         Assert.All(File.ReadAllLines("ventas/closed/VID1000.txt").Take(5), l => Assert.Contains($"traceId={traceId};", l));
         PopupCoordinator.CerrarPopup();
+        FarmaticControlFocusEventHelper.RemoveHook();
     }
 }
 

@@ -164,7 +164,8 @@ namespace Zalnomex.VentaSmart.Services.Imp
             _logger.Debug("Cerrando popup");
             try
             {
-                _popupForm?.Hide();
+                // The click handlers call this from a pool thread; the form is hidden on its own thread.
+                _popupForm?.Invoke(new Action(_popupForm.Hide));
             }
             catch (Exception ex)
             {
