@@ -46,7 +46,7 @@ namespace System
                         if (processes.Exists(p => p.Id == process.Id) || !process.ProcessName.StartsWith("mono", StringComparison.Ordinal))
                             continue;
                         // The assembly is the first argument after the runtime's options.
-                        var assembly = Linq.Enumerable.FirstOrDefault(Linq.Enumerable.Skip(IO.File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0'), 1), a => !a.StartsWith("-", StringComparison.Ordinal));
+                        var assembly = IO.File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal));
                         if (assembly != null && IO.Path.GetExtension(assembly).Equals(".exe", StringComparison.OrdinalIgnoreCase)
                             && IO.Path.GetFileNameWithoutExtension(assembly) == processName)
                             processes.Add(process);

@@ -116,7 +116,7 @@ static void *reader(void *start)
         if (!hooked) readerStarted = 0;
         pthread_mutex_unlock(&lock);
         if (!hooked) return NULL;
-        if (stat("pos-events.txt", &info) != 0) continue;
+        if (stat("pos-events.txt", &info) != 0 || info.st_size == offset) continue;
         if (info.st_size < offset) offset = 0;
         FILE *file = fopen("pos-events.txt", "r");
         if (!file) continue;
