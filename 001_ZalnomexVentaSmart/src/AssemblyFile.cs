@@ -7,6 +7,9 @@ namespace Zalnomex.VentaSmart
 {
     internal static class AssemblyFile
     {
+        private static Mutex? executionFileMutex;
+        private static Mutex? applicationMutex;
+
         public static string GetAssemblyName()
         {
             return Path.GetFileName(Assembly.GetExecutingAssembly().Location);
@@ -25,14 +28,13 @@ namespace Zalnomex.VentaSmart
 
 
         /// <summary>
-        /// The mutex is not stored, so it can be collected and released early; the result only
-        /// covers the moment of the call.
+        /// The mutex is kept in a static field, so it is held until this process exits.
         /// </summary>
         public static bool ExecutionFileAleradyRunning()
         {
 
             var exeName = Path.GetFileName(GetExecutionFileName());
-            new Mutex(true, $"Global\\ZALNOMEX_SOFTWARE_{exeName}", out bool createdNew);
+            executionFileMutex = new Mutex(true, $"Global\\ZALNOMEX_SOFTWARE_{exeName}", out bool createdNew);
             return !createdNew;
         }
         /// <summary>
@@ -42,7 +44,7 @@ namespace Zalnomex.VentaSmart
         public static bool ApplicationAlreadyRunning()
         {
             var exeName = GetAssemblyName();
-            new Mutex(true, $"Global\\ZALNOMEX_SOFTWARE_{exeName}", out bool createdNew);
+            applicationMutex = new Mutex(true, $"Global\\ZALNOMEX_SOFTWARE_{exeName}", out bool createdNew);
             return !createdNew;
         }
 

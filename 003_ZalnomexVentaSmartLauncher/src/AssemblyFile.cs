@@ -9,6 +9,9 @@ namespace Zalnomex.VentaSmart.Launcher
     /// </summary>
     internal static class AssemblyFile
     {
+        private static Mutex executionFileMutex;
+        private static Mutex applicationMutex;
+
         public static string GetAssemblyName()
         {
             return Path.GetFileName(Assembly.GetExecutingAssembly().Location);
@@ -28,9 +31,9 @@ namespace Zalnomex.VentaSmart.Launcher
         {
             var assemblyFile = Path.GetFileName(GetExecutionFileName());
             bool mutexCreated;
-            // The mutex is not stored or released, so it is held until this process exits; the
-            // name is per executable file and machine-wide through the Global prefix.
-            new Mutex(true, @"Global\ZALNOMEX_SOFTWARE_" + assemblyFile, out mutexCreated);
+            // The mutex is kept in a static field and not released, so it is held until this process
+            // exits; the name is per executable file and machine-wide through the Global prefix.
+            executionFileMutex = new Mutex(true, @"Global\ZALNOMEX_SOFTWARE_" + assemblyFile, out mutexCreated);
             return !mutexCreated;
         }
 
@@ -40,7 +43,7 @@ namespace Zalnomex.VentaSmart.Launcher
             bool mutexCreated;
             // Same check as above, but keyed on the assembly file name, which can differ from the
             // executable's name.
-            new Mutex(true, @"Global\ZALNOMEX_SOFTWARE_" + assemblyName, out mutexCreated);
+            applicationMutex = new Mutex(true, @"Global\ZALNOMEX_SOFTWARE_" + assemblyName, out mutexCreated);
             return !mutexCreated;
         }
 
