@@ -21,6 +21,7 @@ internal class UpdateService
     private DateTime? _lastDismissedAt;
     private string? _lastDismissedVersion;
     private const int DismissMinutes = 120;
+    private UpdateNotificationForm? _dialog;
 
     public UpdateService(string updateUrl, string installerFilename, int checkEveryMinutes, SynchronizationContext syncContext)
     {
@@ -138,14 +139,16 @@ internal class UpdateService
         if (match.Success)
         {
             var href = match.Groups[1].Value;
+            // Only a link on the update server itself is taken; any other falls back to the
+            // update folder.
             if (href.StartsWith("http://") || href.StartsWith("https://"))
             {
-                return href;
+                return IsUpdateServer(new Uri(href)) ? href : null;
             }
             try
             {
                 var uri = new Uri(new Uri(_updateUrl.TrimEnd('/') + "/"), href);
-                return uri.AbsoluteUri;
+                return IsUpdateServer(uri) ? uri.AbsoluteUri : null;
             }
             catch
             {
@@ -155,6 +158,8 @@ internal class UpdateService
 
         return null;
     }
+
+    private bool IsUpdateServer(Uri uri) => uri.GetLeftPart(UriPartial.Authority) == new Uri(_updateUrl).GetLeftPart(UriPartial.Authority);
 
     internal bool IsNewerVersion(string currentVersion, string remoteVersion)
     {
@@ -182,7 +187,10 @@ internal class UpdateService
 
     private void ShowUpdateDialog(string currentVersion, string newVersion, string installerUrl)
     {
-        var form = new UpdateNotificationForm(currentVersion, newVersion, installerUrl, this);
-        form.Show();
+        // One dialog at a time: a check while it is still open offers nothing new.
+        if (_dialog != null && !_dialog.IsDisposed)
+            return;
+        _dialog = new UpdateNotificationForm(currentVersion, newVersion, installerUrl, this);
+        _dialog.Show();
     }
 }

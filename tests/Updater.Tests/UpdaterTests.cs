@@ -26,14 +26,16 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void DownloadUrlResolvesRelativeHrefAndKeepsAbsoluteOne()
+    public void DownloadUrlResolvesRelativeHrefAndKeepsAbsoluteOneOnTheUpdateServerOnly()
     {
         var service = Service("http://127.0.0.1:5080/updates");
 
         Assert.Equal("http://127.0.0.1:5080/updates/VentaSmartSetup-v1.0.1.exe",
             service.ParseDownloadUrl("<a href=\"VentaSmartSetup-v1.0.1.exe\">x</a>", "1.0.1"));
-        Assert.Equal("https://example.org/f/VentaSmartSetup-v1.0.1.exe",
-            service.ParseDownloadUrl("<a href=\"https://example.org/f/VentaSmartSetup-v1.0.1.exe\">x</a>", "1.0.1"));
+        Assert.Equal("http://127.0.0.1:5080/f/VentaSmartSetup-v1.0.1.exe",
+            service.ParseDownloadUrl("<a href=\"http://127.0.0.1:5080/f/VentaSmartSetup-v1.0.1.exe\">x</a>", "1.0.1"));
+        Assert.Null(service.ParseDownloadUrl("<a href=\"https://example.org/f/VentaSmartSetup-v1.0.1.exe\">x</a>", "1.0.1"));
+        Assert.Null(service.ParseDownloadUrl("<a href=\"//example.org/VentaSmartSetup-v1.0.1.exe\">x</a>", "1.0.1"));
         Assert.Null(service.ParseDownloadUrl("<a href=\"VentaSmartSetup-v1.0.2.exe\">x</a>", "1.0.1"));
     }
 
@@ -71,6 +73,7 @@ public class UpdaterTests
 
         Check();
         var offered = Assert.Single(posted.Posted);
+        offered(null);
         offered(null);
         var form = Application.OpenForms.OfType<UpdateNotificationForm>().Single();
         Assert.Contains(form.Controls.OfType<Label>(), l => l.Text == "Nueva version: 98.0.0");
