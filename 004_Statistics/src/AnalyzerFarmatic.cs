@@ -262,7 +262,7 @@ class AnalyzerFarmatic
     {
         var attempts = 0;
         // Up to maxRetries attempts with a 1 s pause after each failure, including the last. If
-        // all fail, the empty list makes every suggestion report as not registered or removed.
+        // all fail, the analysis of this sale ends empty.
         while (attempts < maxRetries)
         {
             try
@@ -277,8 +277,7 @@ class AnalyzerFarmatic
             }
         }
 
-        _logger.Error($"No se pudo leer cambios de la base de datos para ventaId {ventaId} después de {maxRetries} intentos");
-        return new List<(int, string)>();
+        throw new Exception($"No se pudo leer cambios de la base de datos para ventaId {ventaId} después de {maxRetries} intentos");
     }
 
     private static List<(int IdNLinea, string Codigo)> ReadChangesFromDatabase(int ventaId, string puestoNombre)

@@ -388,8 +388,7 @@ class AnalyzerNixfarma
             }
         }
 
-        _logger.Error($"No se pudo leer cambios de la base de datos para venta grupo_operacion {grupoOperacion} después de {maxRetries} intentos");
-        return [];
+        throw new Exception($"No se pudo leer cambios de la base de datos para venta grupo_operacion {grupoOperacion} después de {maxRetries} intentos");
     }
 
     private static List<(int linea_grupo, string art_codigo)> ReadChangesFromDatabase(int grupoOperacion)

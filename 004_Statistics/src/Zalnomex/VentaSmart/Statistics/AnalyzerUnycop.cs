@@ -289,8 +289,7 @@ class AnalyzerUnycop
             }
         }
 
-        _logger.Error($"No se pudo leer cambios de la base de datos para ventaId {ventaId} después de {maxRetries} intentos");
-        return new List<(int, string)>();
+        throw new Exception($"No se pudo leer cambios de la base de datos para ventaId {ventaId} después de {maxRetries} intentos");
     }
 
     private static List<(int, string)> ReadChangesFromDatabase(int ventaId, int puestoNumero)
