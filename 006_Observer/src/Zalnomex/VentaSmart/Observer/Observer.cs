@@ -109,7 +109,7 @@ internal class Observer
                 WorkingDirectory = applicationCurrentDirectory,
                 CreateNoWindow = createNoWindow,
                 UseShellExecute = useShellExecute
-            });
+            })?.Dispose();
 
             _logger.Info(applicationFileNameWithPath + " iniciado");
         }
