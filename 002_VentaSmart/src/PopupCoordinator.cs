@@ -17,6 +17,7 @@ public static class PopupCoordinator
     private static nint _hWindowMain = IntPtr.Zero;
     private static IPopupService _popupService;
     private static DateTime? _tiempoSolicitudHidratacion = null;
+    private static readonly object _bloqueoMostrar = new object();
 
     public static void Inicializar(IPopupService popupService)
     {
@@ -32,14 +33,17 @@ public static class PopupCoordinator
         PopupRecomendacionSetup setup)
     {
         // First caller wins: when substitutes and cross-sells both arrive, only the first opens
-        // the popup, the second reuses it.
-        if (_popupMostrado)
-            return;
+        // the popup, the second reuses it. The lock keeps both from passing the check at once.
+        lock (_bloqueoMostrar)
+        {
+            if (_popupMostrado)
+                return;
 
-        _traceIdActivo = traceId;
-        _popupMostrado = true;
-        _popupListoParaHidratar = false;
-        _tiempoSolicitudHidratacion = DateTime.Now;
+            _traceIdActivo = traceId;
+            _popupMostrado = true;
+            _popupListoParaHidratar = false;
+            _tiempoSolicitudHidratacion = DateTime.Now;
+        }
 
         if (setup.IsVentaRapidaScanner)
         {

@@ -30,6 +30,8 @@ public static class PopupFlowManager
 
     private static bool? _tieneSustitutivas = null;
     private static bool? _tieneCruzadas = null;
+    // The traceId of the last ProcesarPopupParaCN: late answers for an earlier product are dropped.
+    private static Guid _traceIdActual;
 
     public static void Reset()
     {
@@ -52,6 +54,7 @@ public static class PopupFlowManager
         _logger.Debug($"Procesando popup para CN: {codigoNacional} {nameof(_tieneSustitutivas)}='{_tieneSustitutivas}' && {nameof(_tieneCruzadas)}='{_tieneCruzadas}'");
 
         var traceId = Guid.NewGuid();
+        _traceIdActual = traceId;
 
         // 1) Sustitutivas
         var taskSustitutivas = Task.Run(() => zalnomexService.GetSustitutivasAsync(codigoNacional));
@@ -68,6 +71,7 @@ public static class PopupFlowManager
             try
             {
                 var sustitutivasData = await taskSustitutivas;
+                if (traceId != _traceIdActual) return;
                 _sustitutivas = sustitutivasData;
 
                 // An empty list does not open the popup; the popup only opens when at least one
@@ -76,6 +80,8 @@ public static class PopupFlowManager
                 {
                     _tieneSustitutivas = false;
                     _logger.Debug($"Procesando popup para CN sustitutivas recibidas: {codigoNacional} {nameof(_tieneSustitutivas)}='{_tieneSustitutivas}'");
+                    // Cross-sells may have hydrated already while this list was pending.
+                    if (_tieneCruzadas == true) PopupCoordinator.HidratarSiCorresponde(traceId, "recibirSustitutivas", sustitutivasData);
                     return;
                 }
 
@@ -124,12 +130,15 @@ public static class PopupFlowManager
             try
             {
                 var cruzadasData = await tCruzadas;
+                if (traceId != _traceIdActual) return;
                 _cruzadas = cruzadasData;
 
                 if (cruzadasData.Count == 0)
                 {
                     _tieneCruzadas = false;
                     _logger.Debug($"Procesando popup para CN cruzadas recibidas: {codigoNacional} {nameof(_tieneCruzadas)}='{_tieneCruzadas}'");
+                    // Substitutes may have hydrated already while this list was pending.
+                    if (_tieneSustitutivas == true) PopupCoordinator.HidratarSiCorresponde(traceId, "recibirCruzadas", cruzadasData);
                     return;
                 }
 

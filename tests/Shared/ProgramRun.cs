@@ -43,11 +43,11 @@ internal sealed class ProgramRun : IDisposable
         return path;
     }
 
-    public Process Start(string fileName, string arguments = "", bool redirectInput = false)
+    public Process Start(string fileName, string arguments = "", bool redirectInput = false, string? workingDirectory = null)
     {
         var process = Process.Start(new ProcessStartInfo(fileName, arguments)
         {
-            WorkingDirectory = Folder,
+            WorkingDirectory = workingDirectory ?? Folder,
             UseShellExecute = false,
             RedirectStandardInput = redirectInput,
         })!;
@@ -55,8 +55,8 @@ internal sealed class ProgramRun : IDisposable
         return process;
     }
 
-    public Process StartProgram(string arguments = "", bool redirectInput = false) =>
-        Start("mono", $"\"{PathOf(ExeName)}\" {arguments}", redirectInput);
+    public Process StartProgram(string arguments = "", bool redirectInput = false, string? workingDirectory = null) =>
+        Start("mono", $"\"{PathOf(ExeName)}\" {arguments}", redirectInput, workingDirectory);
 
     public string Log => File.Exists(PathOf("logs/program.log")) ? File.ReadAllText(PathOf("logs/program.log")) : "";
 

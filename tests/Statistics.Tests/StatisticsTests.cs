@@ -3,7 +3,8 @@ using Microsoft.Data.Sqlite;
 using Zalnomex.VentaSmart.Configuration;
 using Zalnomex.VentaSmart.Statistics;
 
-// The analyzers and ConfigurationManager work in the current folder, which these tests set.
+// The analyzers work in the current folder, which these tests set; ConfigurationManager reads
+// config.ini beside the executable, here the tests' folder.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class StatisticsTests : IDisposable
@@ -145,16 +146,27 @@ public class StatisticsTests : IDisposable
     }
 
     [Fact]
+    public void TnsAliasIsMatchedAsAWholeName()
+    {
+        var tns = "OLD_NIXFARMA = (DESCRIPTION = (ADDRESS = (PROTOCOL = TCP)(HOST = viejo)))\nNIXFARMA = (DESCRIPTION = (ADDRESS = (PROTOCOL = TCP)(HOST = nuevo)))";
+        var block = (System.Text.RegularExpressions.Match)typeof(Zalnomex.VentaSmart.OracleTnsAnalyzer)
+            .GetMethod("FindTnsAliasBlock", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { tns, "NIXFARMA" })!;
+
+        Assert.Contains("HOST = nuevo", block.Groups["block"].Value);
+    }
+
+    [Fact]
     public void NotifierKeepsAcceptedPostsApartFromRefusedOnes()
     {
         using var api = new ApiStandIn();
         Directory.CreateDirectory("ventas/post");
         Directory.CreateDirectory("ventas/post-error");
-        File.WriteAllText("config.ini", api.ApiSection);
+        var iniPath = Path.Combine(AppContext.BaseDirectory, "config.ini");
+        File.WriteAllText(iniPath, api.ApiSection);
         ConfigurationManager.Reload();
 
         Notifier.SendRecomendacionVentastatisticsAsync(new RecomendacionVentaStatistics { IdVenta = "1" }).Wait();
-        File.WriteAllText("config.ini", api.ApiSection.Replace("token-local", "otro"));
+        File.WriteAllText(iniPath, api.ApiSection.Replace("token-local", "otro"));
         ConfigurationManager.Reload();
         Notifier.SendRecomendacionVentastatisticsAsync(new RecomendacionVentaStatistics { IdVenta = "2" }).Wait();
 

@@ -1,8 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Zalnomex.VentaSmart.Services;
 
-// The main app works in its current folder (config.ini, the Farmatic database, ventas/), which
-// ConfigurationManager fixes on first use: every test shares one folder and runs in one collection.
+// The main app reads config.ini beside the executable (here the tests' folder) and works in its
+// current folder (the Farmatic database, ventas/): every test shares them and runs in one collection.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 [CollectionDefinition("VentaSmart")]
@@ -26,7 +26,7 @@ public sealed class VentaSmartFixture : IDisposable
             .Replace("\"clientes\": [", "\"clientes\": [ { \"cod\": \"C-77\", \"tarjeta\": \"CLI0077\" },"));
         Directory.CreateDirectory(Folder);
         foreach (var folder in new[] { "closed", "current", "canceled" }) Directory.CreateDirectory(Path.Combine(Folder, "ventas", folder));
-        File.WriteAllText(Path.Combine(Folder, "config.ini"), Api.ApiSection + "[Application]\nERP=farmatic\nWindowMain=Farmatic\nWindowMainPattern=^Farmatic\n");
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config.ini"), Api.ApiSection + "[Application]\nERP=farmatic\nWindowMain=Farmatic\nWindowMainPattern=^Farmatic\n");
         FarmaticSeed.Seed(Path.Combine(Folder, "Farmatic.db"), Puesto);
         Directory.SetCurrentDirectory(Folder);
     }

@@ -6,7 +6,9 @@ using Zalnomex.VentaSmart.Configuration;
 using Zalnomex.VentaSmart.Helpers;
 using Zalnomex.VentaSmart.Services;
 using Zalnomex.VentaSmart.Services.Imp;
+using Zalnomex.VentaSmart.Services.Zalnomex;
 using Zalnomex.VentaSmart.Services.Zalnomex.Rest;
+using Zalnomex.VentaSmart.Version;
 
 [Collection("VentaSmart")]
 public class VentaSmartTests
@@ -26,7 +28,7 @@ public class VentaSmartTests
     private WebView2PopupService NewPopupService(PumpedContext context)
     {
         BrowserManager.Instance.Initialize();
-        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token-local");
+        var service = new WebView2PopupService(_fixture.Api.Url + "/web/popup", _fixture.Api.Url, "token>local");
         service.Initialize(context);
         return service;
     }
@@ -34,9 +36,10 @@ public class VentaSmartTests
     private static string Message(string method, params object[] args) => JsonConvert.SerializeObject(new { method, args = args.Select(a => a.ToString()) });
 
     [Fact]
-    public void ConfigurationUpdaterReplacesApplicationKeepingPublisherAndNameAndMergesTheRest()
+    public void ConfigurationUpdaterMergesSettingsAndManagerRefusesEmptyRequiredValues()
     {
         var iniPath = Path.Combine(AppContext.BaseDirectory, "config.ini");
+        var fixtureIni = File.ReadAllText(iniPath);
         File.WriteAllText(iniPath, "[Application]\nPublisher=Zalnomex\nName=VentaSmart\nViejo=1\n[API]\nApiUrl=http://a\n[Otra]\nA=1\n");
         try
         {
@@ -54,10 +57,16 @@ public class VentaSmartTests
                 "[Otra]", "A=1", "",
                 "[Nueva]", "B=True", "",
             }, File.ReadAllLines(iniPath));
+
+            File.WriteAllText(iniPath, "[API]\nApiUrl=\nToken=t\nPopupUrl=http://p\n[Application]\nWindowMain=Farmatic\nWindowMainPattern=\n");
+            ConfigurationManager.Reload();
+            Assert.Contains("ApiConnection", Assert.Throws<Exception>(() => ConfigurationManager.GetApiConnection()).Message);
+            Assert.Contains("ApplicationConfig", Assert.Throws<Exception>(() => ConfigurationManager.GetApplicationConfig()).Message);
         }
         finally
         {
-            File.Delete(iniPath);
+            File.WriteAllText(iniPath, fixtureIni);
+            ConfigurationManager.Reload();
         }
     }
 
@@ -108,6 +117,40 @@ public class VentaSmartTests
         Assert.Equal($"show 600001 {traceId} s=False c=True", popup.Calls[3]);
         Assert.Equal(new[] { cruzadas, sustitutivas }, popup.Calls.Skip(4).OrderBy(c => c));
         PopupCoordinator.CerrarPopup();
+    }
+
+    /// <summary>Answers the lists of 600001 only when the test lets it, and empty ones for any other product.</summary>
+    private sealed class LateService : IZalnomexService
+    {
+        public readonly ManualResetEventSlim Release = new();
+        public List<dynamic> GetSustitutivasAsync(string codigoNacional) => codigoNacional == "600001" && Release.Wait(20000) ? new List<dynamic> { "700001" } : new List<dynamic>();
+        public List<dynamic> GetVentasCruzadasAsync(string codigoNacional) => GetSustitutivasAsync(codigoNacional);
+        public CheckRecomendacion? CheckRecomendacionByCodigoNacioanal(string codigoNacional) => throw new NotImplementedException();
+        public PromocionMedicamento? CheckPromocionByCodigoNacioanal(string codigoNacional) => throw new NotImplementedException();
+        public ConexionClienteGeneric GetConexionCliente() => throw new NotImplementedException();
+        public ConexionClienteUnycopWin GetConexionClienteUnycopWin() => throw new NotImplementedException();
+        public void NotifiyCurrentApplication(ApplicationInstanceInfo appInfo) => throw new NotImplementedException();
+        public Dictionary<string, Dictionary<string, dynamic>>? GetInitSettings(string appName) => throw new NotImplementedException();
+        public long? GetCodigoClienteByNumeroTarjeta(string cardNumber) => throw new NotImplementedException();
+        public long? GetIdTrabajadorByNumeroTarjeta(string cardNumber) => throw new NotImplementedException();
+    }
+
+    [Fact]
+    public void ListsOfAnEarlierProductArrivingLateAreDropped()
+    {
+        var popup = new RecordedPopupService();
+        PopupCoordinator.Inicializar(popup);
+        PopupCoordinator.CerrarPopup();
+        var service = new LateService();
+
+        PopupFlowManager.ProcesarPopupParaCN("600001", new PopupRecomendacionSetup(), service);
+        PopupFlowManager.ProcesarPopupParaCN("611111", new PopupRecomendacionSetup(), service);
+        Assert.True(ProgramRun.WaitFor(() => PopupFlowManager.NoTieneSustitutivasNiCruzadas));
+        service.Release.Set();
+        Thread.Sleep(500);
+
+        Assert.True(PopupFlowManager.NoTieneSustitutivasNiCruzadas);
+        Assert.Empty(popup.Calls);
     }
 
     [Fact]
@@ -181,6 +224,7 @@ public class VentaSmartTests
 
         Assert.True(context.RunUntil(() => browser.Source?.ToString().Contains($"product=600001&token=") == true && browser.Source.ToString().Contains($"traceId={traceId}")));
         Assert.True(browser.FindForm()!.Visible);
+        Assert.True(browser.Source.AbsoluteUri.Contains("&token=dG9rZW4%2BbG9jYWw6&"), browser.Source.AbsoluteUri);
         var page = browser.CoreWebView2!;
         page.RaiseWebMessageReceived(Message("notifyPopupReady", traceId));
         Assert.True(context.RunUntil(() => page.Scripts.Any(s => s.StartsWith("recibirSustitutivas([")) && page.Scripts.Any(s => s.StartsWith("recibirCruzadas(["))));
@@ -190,7 +234,7 @@ public class VentaSmartTests
     }
 
     [Fact]
-    public void SaleCloseNeedsGreaterIdAndLineDeletionSameOrGreater()
+    public void SaleCloseAndLineDeletionNeedGreaterId()
     {
         var service = new FarmaticWindowService(new WindowOptions { WindowMain = "Farmatic", WindowMainPattern = "^Farmatic" }, new RecordedPopupService(), _rest);
         bool Detect(string name) => (bool)typeof(FarmaticWindowService).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;
@@ -200,9 +244,9 @@ public class VentaSmartTests
         Assert.Equal(120, Farmatic.GetLastCierreDeVentaNumber());
         Assert.False(Detect("DetectIfCierreVentaWasSuccess"));
 
-        Farmatic.SetLastBorradoLineasVentaNumber(45);
+        Farmatic.SetLastBorradoLineasVentaNumber(44);
         Assert.True(Detect("DetectIfBorradoLineasVentaWasDone"));
-        Farmatic.SetLastBorradoLineasVentaNumber(46);
+        Assert.Equal(45, Farmatic.GetLastBorradoLineasVentaNumber());
         Assert.False(Detect("DetectIfBorradoLineasVentaWasDone"));
     }
 
@@ -248,14 +292,16 @@ public class VentaSmartProgramTests
         using var api = new ApiStandIn();
         using var run = new ProgramRun("Zalnomex.VentaSmart.exe");
         run.WriteConfig(api.ApiSection + "[Application]\nERP=unycop\n");
-        FarmaticSeed.Seed(run.PathOf("Farmatic.db"), Environment.MachineName);
+        // Started from another folder: config.ini is read beside the executable.
+        var trabajo = Directory.CreateDirectory(run.PathOf("trabajo")).FullName;
+        FarmaticSeed.Seed(Path.Combine(trabajo, "Farmatic.db"), Environment.MachineName);
 
-        run.StartProgram();
+        run.StartProgram(workingDirectory: trabajo);
 
         Assert.True(ProgramRun.WaitFor(() => api.Received("instancias.txt").Contains("\"erp\":\"Farmatic\""), 30), run.Log);
         Assert.Contains("Iniciando Application.Run()", run.Log);
         Assert.Contains("init: DB última venta Id: 1000", run.Log);
         Assert.Contains("ERP=\"farmatic\"", File.ReadAllText(run.PathOf("config.ini")));
-        Assert.True(Directory.Exists(run.PathOf("ventas/post-error")));
+        Assert.True(Directory.Exists(Path.Combine(trabajo, "ventas/post-error")));
     }
 }

@@ -187,7 +187,7 @@ class Farmatic
         var notifyIcon = new NotifyIcon();
 
         notifyIcon.ContextMenuStrip = GetMenuContextual(popupService);
-        notifyIcon.Icon = new Icon("icono-asistente-fondo.ico");
+        notifyIcon.Icon = new Icon(Path.Combine(AppContext.BaseDirectory, "icono-asistente-fondo.ico"));
         notifyIcon.Visible = true;
 
         // Startup notification runs off the UI thread and any failure is only logged, so a slow or

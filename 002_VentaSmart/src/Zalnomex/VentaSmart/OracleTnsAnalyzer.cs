@@ -60,8 +60,8 @@ public static class OracleTnsAnalyzer
     {
         // Balancing groups match the parentheses after "alias =" up to its closing bracket, so
         // nested DESCRIPTION and ADDRESS lists stay in one block. The alias is escaped, so dots in
-        // it match literally.
-        string pattern = $@"(?i)(?<block>{Regex.Escape(alias)}\s*=\s*\((?>[^()]|\((?<depth>)|\)(?<-depth>))*(?(depth)(?!))\))";
+        // it match literally, and starts a name, so another alias ending in it does not match.
+        string pattern = $@"(?i)(?<block>(?<![\w.-]){Regex.Escape(alias)}\s*=\s*\((?>[^()]|\((?<depth>)|\)(?<-depth>))*(?(depth)(?!))\))";
         return Regex.Match(tnsText, pattern);
     }
 

@@ -79,6 +79,8 @@ internal class BrowserManager
     {
         // Concurrent callers before completion each call EnsureCoreWebView2Async.
         if (_coreInitialized) return;
+        // A failed earlier attempt leaves its exception in the task; a new attempt gets a new one.
+        if (_coreInitTcs.Task.IsFaulted) _coreInitTcs = new TaskCompletionSource<bool>();
         try
         {
             // Entorno y opciones por defecto.
@@ -318,13 +320,15 @@ internal class BrowserManager
     /// </summary>
     public void Dispose()
     {
-        // Resets both flags so Initialize and core init can run again on a new control.
+        // Resets both flags and the core init task so Initialize and core init can run again on a
+        // new control.
         if (Browser != null)
         {
             Browser.Dispose();
             Browser = null!;
             _initialized = false;
             _coreInitialized = false;
+            _coreInitTcs = new TaskCompletionSource<bool>();
         }
     }
 }

@@ -38,9 +38,9 @@ internal class ConfigurationManager
 
     private static Microsoft.Extensions.Configuration.IConfiguration LoadConfiguration()
     {
-        // Resolves against the current working directory, whereas ConfigurationUpdater writes next
-        // to the executable; the two differ when the working directory changes.
-        var basePath = Directory.GetCurrentDirectory();
+        // Next to the executable, where ConfigurationUpdater writes it, whatever the working
+        // directory.
+        var basePath = AppContext.BaseDirectory;
         var config = new Microsoft.Extensions.Configuration.ConfigurationBuilder()
             .SetBasePath(basePath)
             .AddIniFile("config.ini", optional: false, reloadOnChange: true)
@@ -108,9 +108,7 @@ internal class ConfigurationManager
             return false;
 
         string? windowMainPattern = GetValue("Application:WindowMainPattern");
-        // This re-checks windowMain, so an empty WindowMainPattern still passes and can reach the
-        // required property as null.
-        if (string.IsNullOrWhiteSpace(windowMain))
+        if (string.IsNullOrWhiteSpace(windowMainPattern))
             return false;
 
         applicationConfig = new ApplicationConfig
@@ -130,8 +128,7 @@ internal class ConfigurationManager
             return false;
 
         string? apiUrl = GetValue("API:ApiUrl");
-        // This re-checks popupUrl, so an empty ApiUrl is not rejected here.
-        if (string.IsNullOrWhiteSpace(popupUrl))
+        if (string.IsNullOrWhiteSpace(apiUrl))
             return false;
 
         string? token = GetValue("API:Token");

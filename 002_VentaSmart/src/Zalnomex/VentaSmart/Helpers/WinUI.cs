@@ -132,9 +132,8 @@ internal class WinUI
 
         const int maxTries = 3;
 
-        // The bound is inclusive, so up to four attempts run back to back with no delay, while the
-        // log reports them out of three.
-        for (int i = 0; i <= maxTries; i++)
+        // Up to three attempts run back to back with no delay.
+        for (int i = 0; i < maxTries; i++)
         {
             if (SetForegroundWindow(hwndMain))
             {
@@ -193,11 +192,9 @@ internal class WinUI
 
     public static string GetControlMainModuleFile(IntPtr hWnd)
     {
-        StringBuilder processName = new StringBuilder(256);
-
-        GetWindowModuleFileName(hWnd, processName, (uint)processName.Capacity);
-
-        return processName.ToString();
+        // GetWindowModuleFileName only reads windows of this process, so the file is the main
+        // module of the window's process.
+        return Process.GetProcessById((int)GetProcessId(hWnd)).MainModule.FileName;
     }
 
     public static IntPtr GetWindowHandleByTitle(string windowTitle)

@@ -70,10 +70,13 @@ namespace Zalnomex.VentaSmart.Helpers
 
         public static string GetFocusedControlTitle()
         {
-            // GetFocus reports only windows owned by the calling thread's input queue, so without
-            // AttachThreadInput a window in another process gives zero and an empty string is
-            // returned.
+            // GetFocus reports only windows owned by the calling thread's input queue, so the
+            // input of the foreground window's thread is attached while it is read.
+            uint foregroundThreadId = Win32.GetWindowThreadProcessId(GetForegroundWindow(), out _);
+            uint currentThreadId = GetCurrentThreadId();
+            AttachThreadInput(currentThreadId, foregroundThreadId, true);
             IntPtr focusedControlHwnd = GetFocus();
+            AttachThreadInput(currentThreadId, foregroundThreadId, false);
             StringBuilder title = new StringBuilder(256);
             int length = GetWindowText(focusedControlHwnd, title, 256);
             if (length > 0)
@@ -297,8 +300,6 @@ namespace Zalnomex.VentaSmart.Helpers
                             UIA.TreeScope.TreeScope_Element,
                             UIA.TreeScope.TreeScope_Children,
                             UIA.TreeScope.TreeScope_Descendants,
-                            UIA.TreeScope.TreeScope_Parent,
-                            UIA.TreeScope.TreeScope_Ancestors,
                             UIA.TreeScope.TreeScope_Subtree
                         };
 
@@ -311,9 +312,7 @@ namespace Zalnomex.VentaSmart.Helpers
 
                     var trueCondition = automation.CreateTrueCondition();
 
-                    // A header condition is built but the search uses trueCondition, so every
-                    // element in each scope is counted as a header.
-                    UIA.IUIAutomationElementArray headers = gridElement.FindAll(scope, trueCondition);
+                    UIA.IUIAutomationElementArray headers = gridElement.FindAll(scope, condition);
 
                     if (headers.Length > 0)
                     {
@@ -350,8 +349,6 @@ namespace Zalnomex.VentaSmart.Helpers
                             UIA.TreeScope.TreeScope_Element,
                             UIA.TreeScope.TreeScope_Children,
                             UIA.TreeScope.TreeScope_Descendants,
-                            UIA.TreeScope.TreeScope_Parent,
-                            UIA.TreeScope.TreeScope_Ancestors,
                             UIA.TreeScope.TreeScope_Subtree
                         };
 
@@ -420,7 +417,7 @@ namespace Zalnomex.VentaSmart.Helpers
                     // Property values that throw are logged as warnings and skipped, so one
                     // failing property never stops the rest of the list.
                     var value = element.GetCurrentPropertyValue(item.Key);
-                    _logger.Info($"Propiedad {item.Value}[{item.Value}]: {value}");
+                    _logger.Info($"Propiedad {item.Value}[{item.Key}]: {value}");
 
                 }
                 catch (Exception ex)
@@ -497,20 +494,18 @@ namespace Zalnomex.VentaSmart.Helpers
                         // Si es un patrón de scroll
                         if (value is UIA.IUIAutomationScrollPattern scrollPattern)
                         {
-                            _logger.Info($"Patrón {pattern.Value}[{pattern.Value}] está soportado: {scrollPattern.CurrentVerticallyScrollable}");
+                            _logger.Info($"Patrón {pattern.Value}[{pattern.Key}] está soportado: {scrollPattern.CurrentVerticallyScrollable}");
                         }
                         else if (value is UIA.IUIAutomationLegacyIAccessiblePattern legacyPattern)
                         {
-                            _logger.Info($"Patrón {pattern.Value}[{pattern.Value}] está soportado: {legacyPattern.CurrentValue}");
+                            _logger.Info($"Patrón {pattern.Value}[{pattern.Key}] está soportado: {legacyPattern.CurrentValue}");
                         }
                         else
                         {
-                            // Any supported pattern that is neither scroll nor legacy is cast to
-                            // the value pattern; when the cast fails, the exception is caught
-                            // below and logged as a warning for that pattern id, so the loop goes
-                            // on.
-                            var text = ((UIA.IUIAutomationValuePattern)value).CurrentValue;
-                            _logger.Info($"Patrón {pattern.Value}[{pattern.Value}] está soportado: {text}");
+                            // Any other supported pattern shows its value when it is the value
+                            // pattern, and nothing after the colon otherwise.
+                            var text = (value as UIA.IUIAutomationValuePattern)?.CurrentValue;
+                            _logger.Info($"Patrón {pattern.Value}[{pattern.Key}] está soportado: {text}");
                         }
                     }
                 }
@@ -794,9 +789,8 @@ namespace Zalnomex.VentaSmart.Helpers
             string grid = string.Empty;
             if (gridPattern != null)
             {
-                // The text starts with "(" and has no closing parenthesis; with 12 rows and 4
-                // columns it reads "(12:4".
-                grid = $"({gridPattern.CurrentRowCount}:{gridPattern.CurrentColumnCount}";
+                // With 12 rows and 4 columns it reads "(12:4)".
+                grid = $"({gridPattern.CurrentRowCount}:{gridPattern.CurrentColumnCount})";
             }
             var controlElementInfo = new ControlElementInfo
             {
@@ -820,8 +814,8 @@ namespace Zalnomex.VentaSmart.Helpers
             string grid = string.Empty;
             if (gridPattern != null)
             {
-                // This is the cell's zero-based row and column; row 3, column 1 gives "(3:1".
-                grid = $"({gridPattern.CurrentRow}:{gridPattern.CurrentColumn}";
+                // This is the cell's zero-based row and column; row 3, column 1 gives "(3:1)".
+                grid = $"({gridPattern.CurrentRow}:{gridPattern.CurrentColumn})";
             }
             var controlElementInfo = new ControlElementInfo
             {

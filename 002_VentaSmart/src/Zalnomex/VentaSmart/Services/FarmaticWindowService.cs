@@ -391,9 +391,9 @@ namespace Zalnomex.VentaSmart.Services
             // Nota: comprueba el ultimo borrado de lineas en venta y contra los antiguos
             if (TryReadLastBorradoLineasVentaFromDb(out var id))
             {
-                // Uses >= unlike the closing check, so an id equal to the stored one still counts.
-                // Example: stored 45, read 45 gives true and leaves 45.
-                var succeedAtencion = id >= Farmatic.GetLastBorradoLineasVentaNumber();
+                // Strictly greater, as the closing check: an id already recorded is not a new
+                // deletion. Example: stored 45, read 46 gives true and stores 46; read 45 gives false.
+                var succeedAtencion = id > Farmatic.GetLastBorradoLineasVentaNumber();
                 
                 if (succeedAtencion)
                 {

@@ -94,9 +94,9 @@ namespace Zalnomex.VentaSmart.Services.Imp
 
                     // traceId and vWnd are passed to the page so that it echoes them back in its
                     // notify messages, which is how clicks are routed to the right sale window.
-                    // The values are not URL-escaped.
-                    string url = $"{_urlPopup}?product={codigoNacional}&token={_token}&apiUrl={_urlApi}&traceId={traceId}&vWnd={hVentaWnd}&sustitutivaDisabled={susDisabled}&cruzadaDisabled={cruDisabled}";
-                    var urlLog = url.Replace(_token, "***");
+                    // The values are URL-escaped, so a '+' in the token reaches the page as it is.
+                    string url = $"{_urlPopup}?product={Uri.EscapeDataString(codigoNacional)}&token={Uri.EscapeDataString(_token)}&apiUrl={Uri.EscapeDataString(_urlApi)}&traceId={traceId}&vWnd={hVentaWnd}&sustitutivaDisabled={susDisabled}&cruzadaDisabled={cruDisabled}";
+                    var urlLog = url.Replace(Uri.EscapeDataString(_token), "***");
                     _logger.Debug($"Cargando URL en el formulario BrowserForm: {urlLog}");
 
 
