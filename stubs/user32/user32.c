@@ -226,7 +226,6 @@ int GetWindowTextW(HWND hwnd, uint16_t *text, int max)
 
 HWND SetFocus(HWND hwnd) { return 0; }
 int GetClassNameW(HWND hwnd, uint16_t *text, int max) { if (text && max > 0) text[0] = 0; return 0; }
-uint32_t GetWindowModuleFileNameW(HWND hwnd, uint16_t *text, uint32_t max) { if (text && max > 0) text[0] = 0; return 0; }
 HWND FindWindowW(const uint16_t *className, const uint16_t *windowName) { return 0; }
 intptr_t SendMessageW(HWND hwnd, uint32_t msg, uintptr_t wParam, intptr_t lParam) { return 0; }
 int GetWindowRect(HWND hwnd, void *rect) { return 0; }
@@ -237,6 +236,5 @@ int AnimateWindow(HWND hwnd, int time, int flags) { return 0; }
 /* The same functions under the names without the W suffix. */
 int GetWindowText(HWND, uint16_t *, int) __attribute__((alias("GetWindowTextW")));
 int GetClassName(HWND, uint16_t *, int) __attribute__((alias("GetClassNameW")));
-uint32_t GetWindowModuleFileName(HWND, uint16_t *, uint32_t) __attribute__((alias("GetWindowModuleFileNameW")));
 HWND FindWindow(const uint16_t *, const uint16_t *) __attribute__((alias("FindWindowW")));
 intptr_t SendMessage(HWND, uint32_t, uintptr_t, intptr_t) __attribute__((alias("SendMessageW")));

@@ -310,8 +310,6 @@ namespace Zalnomex.VentaSmart.Helpers
                     _logger.Info($"Header Scope: {scope}");
                     var condition = automation.CreatePropertyCondition(UIA.UIA_PropertyIds.UIA_ControlTypePropertyId, UIA.UIA_ControlTypeIds.UIA_HeaderControlTypeId);
 
-                    var trueCondition = automation.CreateTrueCondition();
-
                     UIA.IUIAutomationElementArray headers = gridElement.FindAll(scope, condition);
 
                     if (headers.Length > 0)
