@@ -61,7 +61,6 @@ internal class BrowserForm : Form
         {
             var scr = Screen.PrimaryScreen;
             var width = scr.Bounds.Width;
-            var heigh = scr.Bounds.Height;
 
             string type = width switch
             {
@@ -124,7 +123,7 @@ internal class BrowserForm : Form
             if (hwnd != IntPtr.Zero)
             {
                 e.SuppressKeyPress = true;
-                Win32.SendMessage(hwnd, SWP_NOACTIVATE, IntPtr.Zero, IntPtr.Zero); // close WM_CLOSE // https://learn.microsoft.com/es-es/windows/win32/winmsg/wm-close
+                Win32.SendMessage(hwnd, Win32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero); // https://learn.microsoft.com/es-es/windows/win32/winmsg/wm-close
                 _logger.Trace($"({hwnd}){Title} close por MAYUS+F2");
             }
         }    

@@ -1,4 +1,5 @@
 using NLog;
+using Zalnomex.VentaSmart.Components;
 using Zalnomex.VentaSmart.Configuration;
 using Zalnomex.VentaSmart.Helpers;
 using Zalnomex.VentaSmart.Models;
@@ -124,7 +125,7 @@ namespace Zalnomex.VentaSmart.Services
                 _hproc = WinUI.GetProcessId(hwnd);
                 _logger.Debug($"inicia VentaSamrt con ventana de búsqueda en primer plano: '{title}'");
             }
-            else if (title.Equals("Zalnomex::VentaSmart::Recomendaciones"))
+            else if (title.Equals(BrowserForm.Title))
             {
                 _windowStack.Push(WindowType.Popup);
                 _logger.Debug($"inicia VentaSamrt con ventana de popup en primer plano: '{title}'");
@@ -257,7 +258,7 @@ namespace Zalnomex.VentaSmart.Services
                 case string w when w.Equals(_windowSearch):
                     OnWindowSearchForeground(hwnd, hproc);
                     break;
-                case string w when w.Equals("Zalnomex::VentaSmart::Recomendaciones"):
+                case string w when w.Equals(BrowserForm.Title):
                     OnWindowPopupForeground(hwnd);
                     break;
                 // Dialog titles are trimmed and compared ignoring case, unlike the search and
