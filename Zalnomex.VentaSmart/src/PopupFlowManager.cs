@@ -60,7 +60,7 @@ public static class PopupFlowManager
         var taskSustitutivas = Task.Run(() => zalnomexService.GetSustitutivasAsync(codigoNacional));
 
         // 2) Cruzadas
-        var tCruzadas = Task.Run(() => zalnomexService.GetVentasCruzadasAsync(codigoNacional));
+        var taskCruzadas = Task.Run(() => zalnomexService.GetVentasCruzadasAsync(codigoNacional));
 
 
         
@@ -129,7 +129,7 @@ public static class PopupFlowManager
         {
             try
             {
-                var cruzadasData = await tCruzadas;
+                var cruzadasData = await taskCruzadas;
                 if (traceId != _traceIdActual) return;
                 _cruzadas = cruzadasData;
 

@@ -54,12 +54,12 @@ static class AssemblyFile
 
     public static bool ProcessNameAleradyRunning()
     {
-        string accProcessName = Path.GetFileNameWithoutExtension(GetExecutionFileName()!);
+        string processName = Path.GetFileNameWithoutExtension(GetExecutionFileName()!);
         var currentProcess = Process.GetCurrentProcess();
         var sessionId = currentProcess.SessionId;
         // The current process counts itself, so more than one match means another copy in this
         // session.
-        var count = Process.GetProcessesByProgramName(accProcessName)
+        var count = Process.GetProcessesByProgramName(processName)
             .Count(p => p.SessionId == sessionId);
 
         return count > 1;

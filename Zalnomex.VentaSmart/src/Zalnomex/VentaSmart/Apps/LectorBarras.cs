@@ -76,12 +76,12 @@ public static class LectorBarras
     private static string GetApplicationCurrentDirectory()
     {
         // The entry assembly can be null; the current directory is used then.
-        var path = System.Reflection.Assembly.GetEntryAssembly();
-        if (path is null)
+        var entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+        if (entryAssembly is null)
         {
             return Directory.GetCurrentDirectory();
         }
-        return Path.GetDirectoryName(path.Location);
+        return Path.GetDirectoryName(entryAssembly.Location);
     }
     #endregion
 }

@@ -22,8 +22,8 @@ public static class ConfigurationUpdater
                 // Publisher and Name are kept from the existing file because the Application
                 // section is replaced by the new entries; this indexing throws when the file has
                 // no Application section.
-                string publisher = iniData[section].TryGetValue("Publisher", out string? v) ? v?.ToString() ?? "" : string.Empty;
-                string name = iniData[section].TryGetValue("Name", out string? n) ? n?.ToString() ?? "" : string.Empty;
+                string publisher = iniData[section].TryGetValue("Publisher", out string? v) ? v ?? "" : string.Empty;
+                string name = iniData[section].TryGetValue("Name", out string? n) ? n ?? "" : string.Empty;
                 // Only this section uses FormatIniValue, so strings are quoted, for example Title
                 // becomes "Title", and true is written as true.
                 iniData[section] = entries.ToDictionary(k => k.Key, k => FormatIniValue(k.Value));
@@ -63,7 +63,7 @@ public static class ConfigurationUpdater
         bool b => b.ToString().ToLower(),
         sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal => value.ToString(),
         string s => $"\"{s}\"",
-        _ => $"\"{value.ToString()}\""
+        _ => $"\"{value}\""
     };
     private static Dictionary<string, Dictionary<string, string>> ParseIni(string[] lines)
     {

@@ -308,8 +308,8 @@ public class ZalnomexRestService : IZalnomexService
             return new List<dynamic>();
         }
 
-        var sustitutivas = DeserializeResponse<List<dynamic>>(response, out var content);
-        if (sustitutivas == null)
+        var ventasCruzadas = DeserializeResponse<List<dynamic>>(response, out var content);
+        if (ventasCruzadas == null)
         {
             _logger.Debug($"Error al obtener cruzadas. Código de estado: {response.StatusCode}. Response: '{content}'");
             return new List<dynamic>();
@@ -318,7 +318,7 @@ public class ZalnomexRestService : IZalnomexService
         sw.Stop();
         _logger.Debug($"200 : Cruzadas en {sw.ElapsedMilliseconds}ms para el código nacional '{codigoNacional}' : '{content}'");
 
-        return sustitutivas;
+        return ventasCruzadas;
     }
 
     public void NotifiyCurrentApplication(ApplicationInstanceInfo appInfo)
