@@ -30,8 +30,8 @@ namespace Zalnomex.VentaSmart.Launcher
                 var mainAppPath = configuration["Launch:MainApplication"] ?? throw new Exception("main application is not configurated.");
                 // The main application is started on its own thread so that the companions below
                 // are started without waiting on it.
-                var actualThread = new Thread(() => { ApplicationProcessStart(mainAppPath); });
-                actualThread.Start();
+                var mainAppThread = new Thread(() => { ApplicationProcessStart(mainAppPath); });
+                mainAppThread.Start();
 
                 _logger.Info("Launch:UpdateApplication=" + configuration["Launch:UpdateApplication"]);
                 var updateAppPath = configuration["Launch:UpdateApplication"];
@@ -111,9 +111,9 @@ namespace Zalnomex.VentaSmart.Launcher
 
         private static string GetApplicationCurrentDirectory()
         {
-            var mainModule = System.Reflection.Assembly.GetEntryAssembly();
-            return mainModule != null ?
-                Path.GetDirectoryName(mainModule.Location) :
+            var entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
+            return entryAssembly != null ?
+                Path.GetDirectoryName(entryAssembly.Location) :
                 Directory.GetCurrentDirectory();
         }
 

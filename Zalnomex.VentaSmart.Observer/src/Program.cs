@@ -37,7 +37,7 @@ internal class Program
                 // arithmetic, so values above about 2147483 seconds overflow.
                 System.Threading.Thread.Sleep(IntervalTimeSeconds * 1000);
                 // The first check happens only after one full interval, not at startup.
-                observer.OnMOnitor();
+                observer.OnMonitor();
             }
         }
         catch (Exception ex)

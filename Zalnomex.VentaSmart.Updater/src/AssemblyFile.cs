@@ -18,9 +18,9 @@ internal static class AssemblyFile
 
     public static string? GetProductVersion()
     {
-        string? mainModuleFilePath = GetExecutionFileName();
-        if (string.IsNullOrEmpty(mainModuleFilePath)) return null;
-        return FileVersionInfo.GetVersionInfo(mainModuleFilePath).ProductVersion;
+        string? executionFilePath = GetExecutionFileName();
+        if (string.IsNullOrEmpty(executionFilePath)) return null;
+        return FileVersionInfo.GetVersionInfo(executionFilePath).ProductVersion;
     }
 
     public static bool ProcessNameAleradyRunning()

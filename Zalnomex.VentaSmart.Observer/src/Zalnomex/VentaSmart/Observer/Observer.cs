@@ -24,7 +24,7 @@ internal class Observer
         _logger.Info("Init observer de " + _processName);
     }
 
-    public void OnMOnitor()
+    public void OnMonitor()
     {
         // Logs "Monitoring" only on the first check and again after each reset, which happens on a
         // restart or every 60 checks.
@@ -72,19 +72,16 @@ internal class Observer
 
     private static string GetApplicationCurrentDirectory()
     {
-        // Get the current process
-        System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
+        // Get the entry assembly (executable) of the current application
+        var entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
 
-        // Get the main module (executable) of the current application
-        var exeMainModule = System.Reflection.Assembly.GetEntryAssembly();
-
-        // Check if the main module is not null
-        if (exeMainModule == null)
+        // Check if the entry assembly is not null
+        if (entryAssembly == null)
         {
             return System.IO.Directory.GetCurrentDirectory();
         }
 
-        return System.IO.Path.GetDirectoryName(exeMainModule.Location);
+        return System.IO.Path.GetDirectoryName(entryAssembly.Location);
     }
 
     private static void ApplicationProcessStart(string filePath, bool createNoWindow = false, bool useShellExecute = false)
