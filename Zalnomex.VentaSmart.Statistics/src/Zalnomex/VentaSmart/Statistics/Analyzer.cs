@@ -69,7 +69,7 @@ class Analyzer
 
             _logger.Info($"Archivo válido detectado: {fileName}");
             string idventa = match.Groups["idventa"].Value;
-            // Any failure from here on goes to the catch block at line 162. That includes a read
+            // Any failure from here on goes to this method's catch block. That includes a read
             // error while the file is still being written, or a missing vf header. The file keeps
             // its original name, so a later Created or Changed event for it is analysed again.
             string[] logs = File.ReadAllLines(e.FullPath);

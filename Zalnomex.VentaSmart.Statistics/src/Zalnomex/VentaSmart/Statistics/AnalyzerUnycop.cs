@@ -285,7 +285,7 @@ class AnalyzerUnycop
                 _logger.Warn($"Error al leer cambios de la base de datos para ventaId {ventaId}: {dbEx.Message}. Intento {retryCount + 1} de {maxRetries}");
                 retryCount++;
 
-                Thread.Sleep((int)(1000));
+                Thread.Sleep(1000);
             }
         }
 
