@@ -17,8 +17,7 @@ namespace Zalnomex.VentaSmart
 
         public static string? GetExecutionFileName()
         {
-            var rutaEjecutable = Assembly.GetEntryAssembly()?.Location;
-            return rutaEjecutable;
+            return Assembly.GetEntryAssembly()?.Location;
         }
 
         public static string GetProductVersion()

@@ -29,7 +29,7 @@ public record NavigationConfig
         var urlTurnosTrim = !string.IsNullOrWhiteSpace(urlTurnosRaw) ? urlTurnosRaw.TrimEnd('/') : "";
         var urlTurnosFinal = urlTurnosTrim.Length > 0 ? $"{urlTurnosTrim}/{mostradorTurnos}" : urlTurnosTrim;
 
-        var navigationConfig = new NavigationConfig
+        return new NavigationConfig
         {
             CachingNavigationCustom = true,
             UrlNavigationCustom = appConfig.UrlCustom,
@@ -38,7 +38,5 @@ public record NavigationConfig
             UrlInformacionClientes = $"{globalUrl}clientes/informacion/{{{{codigo}}}}/{mostradorCustom}",
             UrlMensajesTrabajador = $"{globalUrl}mensajes-internos/listado-mensajes-trabajador/{{{{codigo}}}}"
         };
-
-        return navigationConfig;
     }
 }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Reflection;
-using static System.Formats.Asn1.AsnWriter;
 
 namespace Zalnomex.VentaSmart.Version;
 

@@ -26,14 +26,13 @@ namespace Zalnomex.VentaSmart.LectorBarras.Configuration
         {
             // Booleans become "true"/"false" in lowercase, as JSON writes them; null becomes an
             // empty string.
-            string valor = value switch
+            return value switch
             {
                 bool b => b.ToString().ToLower(),
                 sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal => value.ToString(),
                 string s => s,
                 _ => value != null ? $"{value}" : ""
             };
-            return valor;
         }
 
         /// <summary>

@@ -12,11 +12,9 @@ namespace Zalnomex.VentaSmart.LectorBarras.Extensions
         internal static string GetRecursiveErrorMessage(this Exception ex)
         {
             // Verificamos si es una AggregateException y manejamos la recursividad
-            string errorMessage = ex is AggregateException aggregateException
+            return ex is AggregateException aggregateException
                 ? HandleAggregateException(aggregateException)
                 : HandleRegularException(ex);
-
-            return errorMessage;
         }
 
         /// <summary>
