@@ -33,7 +33,7 @@ class AnalyzerFarmatic
         return _puestoNombre;
     }
 
-    internal static List<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)> AnalyzeCustom(string ventaId, string[] logs, RecomendacionVentaStatistics statistics)
+    internal static List<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)> AnalyzeCustom(string ventaId, string[] logs, RecomendacionVentaStatistics statistics)
     {
         // Get codes from Linea Venta
         try
@@ -86,7 +86,7 @@ class AnalyzerFarmatic
                     x => x.OrderBy(p => p.Datetime).ToArray()
                 );
 
-            var result = new List<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)>();
+            var result = new List<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)>();
 
             foreach (var operacion in statistics.Operaciones)
             {
@@ -123,25 +123,25 @@ class AnalyzerFarmatic
             // Any failure yields an empty list, so callers cannot tell an error from a sale with
             // no operations.
             _logger.Error("Error al procesar líneas de ventas de farmatic: " + ex.Message);
-            return new List<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)>();
+            return new List<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)>();
         }
     }
 
-    private static IEnumerable<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)> AnalizeFirstPopupGroup(RecomendacionVentaStatistics.Operacion operacion, LogPopup configPopup, List<LogPopup> popupLogs, Dictionary<string, IOrderedEnumerable<(int IdNLinea, string Codigo)>> lineasVentaConcernAgrupedCodigo)
+    private static IEnumerable<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)> AnalizeFirstPopupGroup(RecomendacionVentaStatistics.Operacion operacion, LogPopup configPopup, List<LogPopup> popupLogs, Dictionary<string, IOrderedEnumerable<(int IdNLinea, string Codigo)>> lineasVentaConcernAgrupedCodigo)
     {
         return AnalizePopupGroup(operacion, configPopup, popupLogs, lineasVentaConcernAgrupedCodigo, "1");
     }
 
-    private static IEnumerable<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)> AnalizeSecondPopupGroup(RecomendacionVentaStatistics.Operacion operacion, LogPopup configPopup, List<LogPopup> popupLogs, Dictionary<string, IOrderedEnumerable<(int IdNLinea, string Codigo)>> lineasVentaConcernAgrupedCodigo)
+    private static IEnumerable<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)> AnalizeSecondPopupGroup(RecomendacionVentaStatistics.Operacion operacion, LogPopup configPopup, List<LogPopup> popupLogs, Dictionary<string, IOrderedEnumerable<(int IdNLinea, string Codigo)>> lineasVentaConcernAgrupedCodigo)
     {
         return AnalizePopupGroup(operacion, configPopup, popupLogs, lineasVentaConcernAgrupedCodigo, "2");
     }
 
-    private static IEnumerable<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)> AnalizePopupGroup(RecomendacionVentaStatistics.Operacion operacion, LogPopup configPopup, List<LogPopup> popupLogs, Dictionary<string, IOrderedEnumerable<(int IdNLinea, string Codigo)>> lineasVentaConcernAgrupedCodigo, string popupNumberTag)
+    private static IEnumerable<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)> AnalizePopupGroup(RecomendacionVentaStatistics.Operacion operacion, LogPopup configPopup, List<LogPopup> popupLogs, Dictionary<string, IOrderedEnumerable<(int IdNLinea, string Codigo)>> lineasVentaConcernAgrupedCodigo, string popupNumberTag)
     {
         // Check tags become p1 or p2, with _vs or _vc added for the chosen product.
         var p = "p" + popupNumberTag;
-        var result = new List<(string ventaId, string traceId, string check, int codigoLinea, string expected, string log_with_issue)>();
+        var result = new List<(string traceId, string cn_origen, string op, int idNLinea, string cn, string result)>();
         var fs = popupLogs.FirstOrDefault(x => x.Op == "fs");
         if (fs == null)
         {

@@ -18,7 +18,7 @@ class AnalyzerNixfarma
         return _puestoNombre;
     }
 
-    internal static List<(string TraceId, string Codigo, string PopupNumber, int Linea, string CodigoOrigen, string Result)> AnalyzeCustom(string ventaId, string[] logs, RecomendacionVentaStatistics statistics)
+    internal static List<(string TraceId, string CodigoOrigen, string PopupNumber, int Linea, string Codigo, string Result)> AnalyzeCustom(string ventaId, string[] logs, RecomendacionVentaStatistics statistics)
     {
         try
         {
@@ -120,7 +120,7 @@ class AnalyzerNixfarma
         }
     }
 
-    private static IEnumerable<(string TraceId, string Codigo, string PopupNumber, int Linea, string CodigoOrigen, string Result)> AnalizeFirstPopupGroup(
+    private static IEnumerable<(string TraceId, string CodigoOrigen, string PopupNumber, int Linea, string Codigo, string Result)> AnalizeFirstPopupGroup(
         RecomendacionVentaStatistics.Operacion operacion,
         LogPopup configPopup,
         List<LogPopup> popupLogs,
@@ -133,7 +133,7 @@ class AnalyzerNixfarma
             lineasVentaConcernAgrupedCodigo,
             popupNumberTag: "1");
     }
-    private static IEnumerable<(string TraceId, string Codigo, string PopupNumber, int Linea, string CodigoOrigen, string Result)> AnalizeSecondPopupGroup(
+    private static IEnumerable<(string TraceId, string CodigoOrigen, string PopupNumber, int Linea, string Codigo, string Result)> AnalizeSecondPopupGroup(
         RecomendacionVentaStatistics.Operacion operacion,
         LogPopup configPopup,
         List<LogPopup> popupLogs,
@@ -152,7 +152,7 @@ class AnalyzerNixfarma
     /// in priority order: an empty fs list under a substitute-only setup, no vs and no vc (closed
     /// by hand), vs (substitute), otherwise vc (cross-sell).
     /// </summary>
-    private static IEnumerable<(string TraceId, string Codigo, string PopupNumber, int Linea, string CodigoOrigen, string Result)> AnalizePopupGroup(
+    private static IEnumerable<(string TraceId, string CodigoOrigen, string PopupNumber, int Linea, string Codigo, string Result)> AnalizePopupGroup(
         RecomendacionVentaStatistics.Operacion operacion,
         LogPopup configPopup,
         List<LogPopup> popupLogs,
@@ -161,7 +161,7 @@ class AnalyzerNixfarma
     {
         string popupNumber = $"p{popupNumberTag}";
 
-        List<(string TraceId, string Codigo, string PopupNumber, int Linea, string CodigoOrigen, string Result)> records = [];
+        List<(string TraceId, string CodigoOrigen, string PopupNumber, int Linea, string Codigo, string Result)> records = [];
 
         var responseFs = popupLogs.FirstOrDefault(x => x.Op == "fs");
 
